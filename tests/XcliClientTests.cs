@@ -1,0 +1,41 @@
+using Com.IBM.TORRILIO.Leia.Client.XCLI;
+using Xunit;
+
+namespace TORRILIO.Tests
+{
+    public class XcliClientTests
+    {
+        [Fact]
+        public void ClientInitializesFromEachStandInSystem()
+        {
+            using (new XcliStandIn(XcliStandIn.Data("system1.xml"), "127.0.0.1"))
+            using (new XcliStandIn(XcliStandIn.Data("system2.xml"), "127.0.0.2"))
+            {
+                P10Client alpha = P10Client.instantiateOverTCP("127.0.0.1", "admin", "adminpw");
+                Assert.Equal("1300001", alpha.MachineSerial);
+                Assert.Equal("alpha", alpha.SystemName);
+                Assert.Equal("12.3.0", alpha.SystemVersion);
+                Assert.Equal("2810-214-1300001", alpha.MachineLongId);
+                Assert.Equal("127.0.0.1:7778", Assert.Single(alpha.Transport.AServers).ToString());
+                Assert.Equal(new[] { "beta" }, alpha.OLVM_Targets);
+
+                // Below 11.3 the client asks for no OLVM entries.
+                P10Client beta = P10Client.instantiateOverTCP("127.0.0.2", "admin", "betapw");
+                Assert.Equal("1300002", beta.MachineSerial);
+                Assert.Equal("beta", beta.SystemName);
+                Assert.Empty(beta.OLVM_Targets);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordEndsInCommandExecutionException()
+        {
+            using (new XcliStandIn(XcliStandIn.Data("system1.xml"), "127.0.0.1"))
+            {
+                XCLICommandExecutionException failure = Assert.Throws<XCLICommandExecutionException>(
+                    () => P10Client.instantiateOverTCP("127.0.0.1", "admin", "wrong"));
+                Assert.Equal("User or password are incorrect", failure.commandStatusStr);
+            }
+        }
+    }
+}
