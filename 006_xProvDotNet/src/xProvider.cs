@@ -231,7 +231,7 @@ namespace xProvDotNet
 					return true;
 				}
 
-				string hostName = TorrilioVolume.ParseScsiLunSerial(lunSerial).torrilioSerial;
+				string hostName = TorrilioVolume.ParseScsiLunSerial(lunSerial).torrilioSerial.ToString();
 				item =  new VSSTorrilioVolume(machinePool,lunSerial);		
 					
 				// Braces are trimmed from both ends so the GUID can form the snapshot name, e.g.
