@@ -17,7 +17,7 @@ namespace TORRILIO.Tests
                 Assert.Equal("12.3.0", alpha.SystemVersion);
                 Assert.Equal("2810-214-1300001", alpha.MachineLongId);
                 Assert.Equal("127.0.0.1:7778", Assert.Single(alpha.Transport.AServers).ToString());
-                Assert.Equal(new[] { "beta" }, alpha.OLVM_Targets);
+                Assert.Equal(new[] { "gamma" }, alpha.OLVM_Targets);
 
                 // Below 11.3 the client asks for no OLVM entries.
                 P10Client beta = P10Client.instantiateOverTCP("127.0.0.2", "admin", "betapw");

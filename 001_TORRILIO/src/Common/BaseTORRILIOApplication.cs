@@ -3,12 +3,8 @@ using System.Windows.Forms;
 using log4net.Config;
 using log4net;
 using TORRILIO.Windows;
-using TORRILIO.App.Dialog;
-using TORRILIO.Table;
 using xProvDotNet;
-using TORRILIO.Events;
 using Microsoft.Win32;
-using TORRILIO.OLVM;
 
 namespace TORRILIO.Common
 {
@@ -28,10 +24,10 @@ namespace TORRILIO.Common
         {
             Repository = "c:\\MachinePool.xml";
 
-            RegistryKey root = Registry.LocalMachine.OpenSubKey(xProvImplementor.registryRoot);
+            RegistryKey root = Registry.LocalMachine.OpenSubKey(xProvider.registryRoot);
             if (root != null)
             {
-                string rep = root.GetValue(xProvImplementor.SystemPoolRegistryKey) as string;
+                string rep = root.GetValue(xProvider.MachinePoolRegistryKey) as string;
                 if (rep != null)
                     Repository = rep;
             }

@@ -4,12 +4,8 @@ using System.Windows.Forms;
 using log4net.Config;
 using log4net;
 using TORRILIO.Windows;
-using TORRILIO.App.Dialog;
-using TORRILIO.Table;
 using xProvDotNet;
-using TORRILIO.Events;
 using Microsoft.Win32;
-using TORRILIO.OLVM;
 
 namespace TORRILIO.Common
 {

@@ -2,13 +2,10 @@ using System;
 using System.Windows.Forms;
 using TORRILIO.TORRILIOComponents.Forms;
 using TORRILIO.TORRILIOComponents.Buttons;
-using TORRILIO.Components;
 using TORRILIO.Common;
 using torrilio.src.TORRILIOComponents.TextBoxes;
 using TORRILIO.TORRILIOComponents.Panels;
 using System.Collections;
-using TORRILIO.Player;
-using TORRILIO.Servers;
 using System.Drawing;
 using System.Drawing.Text;
 

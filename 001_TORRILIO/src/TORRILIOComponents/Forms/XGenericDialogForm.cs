@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using TORRILIO.TORRILIOComponents.Panels;
 using TORRILIO.TORRILIOComponents.Buttons;
-using TORRILIO.TORRILIOComponents.Labels;
 
 using TORRILIO.Dialogs;
 

@@ -239,6 +239,23 @@ namespace TORRILIO.TORRILIOComponents.Forms {
             }
         }
 
+        /// <summary>
+        /// Adds the given amounts to each pixel's red, green and blue bytes, clamped to 0..255.
+        /// </summary>
+        private static void ChangeBrightness(Bitmap bitmap, int red, int green, int blue) {
+            Rectangle area = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
+            System.Drawing.Imaging.BitmapData data = bitmap.LockBits(area, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            byte[] pixels = new byte[data.Stride * data.Height];
+            Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+            for (int i = 0; i < pixels.Length; i += 4) {
+                pixels[i + Blue] = (byte)Math.Max(0, Math.Min(255, pixels[i + Blue] + blue));
+                pixels[i + Green] = (byte)Math.Max(0, Math.Min(255, pixels[i + Green] + green));
+                pixels[i + Red] = (byte)Math.Max(0, Math.Min(255, pixels[i + Red] + red));
+            }
+            Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+            bitmap.UnlockBits(data);
+        }
+
         private bool Movable { get; set; }
     }
 }

@@ -303,7 +303,9 @@ namespace TORRILIO.TORRILIOComponents.Tables
             base.OnSelectionChanged(e);
             // Processes pending paints before the current cell moves.
             Update();
-            if (SelectedRows.Count > 0)
+            // Mono's DataGridView selects the row again on every CurrentCell assignment, even of
+            // the cell that is already current, so the cell is set only when it moves.
+            if (SelectedRows.Count > 0 && CurrentCell != SelectedRows[0].Cells[0])
             {
                 // Keeps the current cell on the selected row so keyboard moves start there. This
                 // assumes the row has at least one cell.

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using torrilio.Properties;
-using TORRILIO.Threads.Workers;
 
 
 namespace TORRILIO.TORRILIOComponents.Tables

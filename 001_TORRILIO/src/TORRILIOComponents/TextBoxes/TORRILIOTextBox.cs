@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using TORRILIO.Components;
 using TORRILIO.Common;
 
 namespace torrilio.src.TORRILIOComponents.TextBoxes
