@@ -18,16 +18,12 @@ namespace TORRILIO.Tests
     /// </summary>
     public sealed class EditorFixture : BaseTORRILIOApplication, IDisposable
     {
-        public readonly string PoolFile = Path.Combine(Path.GetTempPath(), "editor-pool-" + Guid.NewGuid() + ".xml");
         private readonly XcliStandIn alpha = new XcliStandIn(XcliStandIn.Data("system1.xml"), "127.0.0.1");
         private readonly XcliStandIn beta = new XcliStandIn(XcliStandIn.Data("system2.xml"), "127.0.0.2");
+        public readonly string PoolFile = XcliStandIn.Pool("127.0.0.2", "betapw");
 
         public EditorFixture()
         {
-            MachinePool pool = new MachinePool();
-            pool.ConfigFile = PoolFile;
-            pool.Add(P10Client.instantiateOverTCP("127.0.0.2", "admin", "betapw"));
-            pool.SaveToFile();
             xProvider.MachinePoolConfigFile = PoolFile;
             initRepository();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Com.IBM.TORRILIO.Leia.Client.XCLI;
 
 namespace TORRILIO.Tests
 {
@@ -24,6 +25,18 @@ namespace TORRILIO.Tests
             {
                 throw new InvalidOperationException("The stand-in did not start: " + line);
             }
+        }
+
+        /// <summary>
+        /// A new pool file holding the system at that address.
+        /// </summary>
+        public static string Pool(string address, string password)
+        {
+            MachinePool pool = new MachinePool();
+            pool.ConfigFile = Path.Combine(Path.GetTempPath(), "pool-" + Guid.NewGuid() + ".xml");
+            pool.Add(P10Client.instantiateOverTCP(address, "admin", password));
+            pool.SaveToFile();
+            return pool.ConfigFile;
         }
 
         public static string Data(string name)

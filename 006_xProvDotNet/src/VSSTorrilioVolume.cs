@@ -50,7 +50,7 @@ namespace xProvDotNet
 			}
 			try
 			{
-				if (TorrilioHost != null)
+				if (TorrilioHost != "")
 				{
 					//The Snapshot might be mapped, if the DeleteSnapshot call 
 					// has arrived before the UnMapSnapShot call.

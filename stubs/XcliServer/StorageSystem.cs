@@ -83,11 +83,16 @@ namespace XcliServer
                 {
                     throw new CommandFailure("UNRECOGNIZED_COMMAND", "Unrecognized command: " + type);
                 }
-                return Reply("SUCCESS", "0", "Command completed successfully", command(args));
+                string result = command(args);
+                return Reply("SUCCESS", "0", "Command completed successfully", result == "" && type.EndsWith("_list") ? null : result);
             }
             catch (CommandFailure failure)
             {
                 return Reply(failure.Code, "1", failure.Message, null);
+            }
+            catch (KeyNotFoundException)
+            {
+                return Reply("MISSING_PARAMETER", "1", "A required parameter of " + type + " is missing", null);
             }
         }
 
@@ -108,6 +113,10 @@ namespace XcliServer
             if (result != null)
             {
                 reply.Append("<return>" + result + "</return>");
+            }
+            else if (status == "0")
+            {
+                reply.Append("<empty_table_message value=\"No entries\"/>");
             }
             reply.Append("</command></administrator><aserver status=\"DELIVERY_SUCCESSFUL\"/></command>");
             return reply.ToString();
