@@ -1,5 +1,7 @@
 using System.IO;
 using Microsoft.Win32;
+using HyperVSupport;
+using HyperVSupport.CredentialStore;
 using VMServerSupport;
 using xProvDotNet;
 using Xunit;
@@ -25,6 +27,21 @@ namespace TORRILIO.Tests
         public void VMTypeIsUnknownWithoutWmi()
         {
             Assert.Equal(VMType.Unknown, VMServerClient.getVMType());
+        }
+    
+        [Fact]
+        public void HyperVCredentialIsKeptEncryptedAndCheckedOverWmi()
+        {
+            Directory.CreateDirectory(Path.Combine(XcliStandIn.Root, "tests", "etc"));
+            HyperVICredentialStore store = HyperVCredentialStore.Instance;
+            Assert.True(store.AddPassword("hyperv.example", "hvadmin", "hvpw"));
+            Assert.Equal("hyperv.example", store.GetDomain());
+            Assert.Equal("hvadmin", store.GetUsername());
+            Assert.DoesNotContain("hvpw", File.ReadAllText(Path.Combine(XcliStandIn.Root, "tests", "etc", "hypervcredentials.xml")));
+            store.ClearPasswords();
+            Assert.Throws<HyperVCredentialStoreException>(() => store.GetUsername());
+            // Mono has no WMI, so no connection opens.
+            Assert.False(HyperVClient.isValidateHyperVCredential("hvadmin", "hvpw", "hyperv.example"));
         }
     }
 }

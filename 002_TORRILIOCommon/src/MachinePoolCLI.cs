@@ -38,11 +38,11 @@ namespace TORRILIO.Common
         {
             // Print Environment Order: VMWare------> Hyper-V----->Physical
             string sOSEnvironment;
-            if ( vm_type.Equals ( VMType.HYPERV_VM ) )
+            if ( vm_type.Equals ( VMType.HyperVType ) )
             {
                 sOSEnvironment = "Hyper-V virtual machine";
             }
-            else if ( vm_type.Equals ( VMType.VMWARE_VM ) )
+            else if ( vm_type.Equals ( VMType.VMwareType ) )
             {
                 sOSEnvironment = "ESX/vCenter virtual machine";
             }
@@ -62,9 +62,9 @@ namespace TORRILIO.Common
 
             // Physical machines get no credential commands. Any machine type other than VMware is
             // shown the Hyper-V commands.
-            if(!vm_type.Equals(VMType.PHYSICAL_MACHINE))
+            if(!vm_type.Equals(VMType.PhysicalType))
             {
-            if ( vm_type.Equals ( VMType.VMWARE_VM ) )
+            if ( vm_type.Equals ( VMType.VMwareType ) )
                 {
                 Console.WriteLine ( "MachinePoolCLI /ae <username> <password> <ESXi host|vCenter name(IP)>" );
                    
@@ -483,7 +483,10 @@ namespace TORRILIO.Common
 
             //Commit XML Changes
             var Installer = new xProvDotNet.xProvInstaller();
-            Installer.Commit(FilePath, AppFolder, "1");
+            Installer.Context = new System.Configuration.Install.InstallContext(null, new[] { "/machineconfigpath=" + FilePath, "/targetdir=" + AppFolder, "/launchmachinepooleditor=1" });
+            var SavedState = new System.Collections.Hashtable();
+            Installer.Install(SavedState);
+            Installer.Commit(SavedState);
         }
 
         /// <summary>
@@ -495,7 +498,7 @@ namespace TORRILIO.Common
             // is not checked.
             DllUnregisterServer();
             var Installer = new xProvDotNet.xProvInstaller();
-            Installer.Uninstall();
+            Installer.Uninstall(null);
         }
 
         /// <summary>
@@ -585,7 +588,7 @@ namespace TORRILIO.Common
                     // Each credential command checks the detected machine type before it checks
                     // the argument count. A wrong environment prints a warning and exits with code
                     // 1.
-                    if ( !vm_type.Equals ( VMType.VMWARE_VM ) )
+                    if ( !vm_type.Equals ( VMType.VMwareType ) )
                     {
                         Console.WriteLine ( string.Format ( "Warning: /ae option can only be used in ({0}).", "ESX/vCenter virtual machine" ) );
                         PrintUsageAndExit ( 1 );
@@ -607,7 +610,7 @@ namespace TORRILIO.Common
 
                     // Set ESXi Server or vCenter Connection Timeout
                     case "/se":
-                    if ( !vm_type.Equals ( VMType.VMWARE_VM ) )
+                    if ( !vm_type.Equals ( VMType.VMwareType ) )
                     {
                         Console.WriteLine ( string.Format ( "Warning: /se option can only be used in ({0}).", "ESX/vCenter virtual machine" ) );
                         PrintUsageAndExit ( 1 );
@@ -629,7 +632,7 @@ namespace TORRILIO.Common
                     // Remove ESXi Server or vCenter credential information.
                     case "/de":
 
-                    if ( !vm_type.Equals ( VMType.VMWARE_VM ) )
+                    if ( !vm_type.Equals ( VMType.VMwareType ) )
                     {
                         Console.WriteLine ( string.Format ( "Warning: /de option can only be used in ({0}).", "ESX/vCenter virtual machine" ) );
                         PrintUsageAndExit ( 1 );
@@ -644,7 +647,7 @@ namespace TORRILIO.Common
                     // List ESXi or vCenter Server credential information.
                     case "/le":
 
-                    if ( !vm_type.Equals ( VMType.VMWARE_VM ) )
+                    if ( !vm_type.Equals ( VMType.VMwareType ) )
                     {
                         Console.WriteLine ( string.Format ( "Warning: /le option can only be used in ({0}).", "ESX/vCenter virtual machine" ) );
                         PrintUsageAndExit ( 1 );
@@ -659,7 +662,7 @@ namespace TORRILIO.Common
 
                 // Add Hyper-V Host Information
                 case "/ah":
-                    if (!vm_type.Equals(VMType.HYPERV_VM))
+                    if (!vm_type.Equals(VMType.HyperVType))
                     {
                         Console.WriteLine(string.Format("Warning: /ah option can only be used in ({0}).", "Hyper-V virtual machine"));
                         PrintUsageAndExit(1);
@@ -680,7 +683,7 @@ namespace TORRILIO.Common
 
                 // Remove Hyper-V Host Information
                 case "/dh":
-                    if (!vm_type.Equals(VMType.HYPERV_VM))
+                    if (!vm_type.Equals(VMType.HyperVType))
                     {
                         Console.WriteLine(string.Format("Warning: /dh option can only be used in ({0}).", "Hyper-V virtual machine"));
                         PrintUsageAndExit(1);
@@ -694,7 +697,7 @@ namespace TORRILIO.Common
 
                 // List Hyper-V Host Information
                 case "/lh":
-                    if (!vm_type.Equals(VMType.HYPERV_VM))
+                    if (!vm_type.Equals(VMType.HyperVType))
                     {
                         Console.WriteLine(string.Format("Warning: /lh option can only be used in ({0}).", "Hyper-V virtual machine"));
                         PrintUsageAndExit(1);
