@@ -18,7 +18,9 @@ namespace TORRILIO.Tests
             ProcessStartInfo start = new ProcessStartInfo("dotnet");
             start.Arguments = "\"" + Path.Combine(Root, "stubs", "XcliServer", "bin", "XcliServer.dll") + "\" \"" + systemFile + "\" " + address;
             start.UseShellExecute = false;
+            // Both streams are the test's own, so a stand-in left behind holds no pipe of the runner.
             start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             process = Process.Start(start);
             string line = process.StandardOutput.ReadLine();
             if (line == null || !line.StartsWith("listening"))
