@@ -102,6 +102,21 @@ namespace TORRILIO.Tests
         }
 
         [Fact]
+        public void AddIsEnabledOnlyWithEveryField()
+        {
+            using (AddSystemDialog dialog = new AddSystemDialog(new TORRILIO.TORRILIOComponents.Forms.XGrayOutableForm()))
+            {
+                Control add = dialog.Controls.Find("Add", true).Single();
+                dialog.setBoxValue("admin", "", "127.0.0.1", true);
+                Assert.False(add.Enabled);
+                dialog.setBoxValue("admin", "adminpw", "127.0.0.1", true);
+                Assert.True(add.Enabled);
+                dialog.setBoxValue("admin", "adminpw", "", true);
+                Assert.False(add.Enabled);
+            }
+        }
+
+        [Fact]
         public void WrongPasswordAddsNothing()
         {
             Assert.Throws<XCLICommandExecutionException>(() => TORRILIOClient.AddSystem("127.0.0.1", "admin", "wrong"));
