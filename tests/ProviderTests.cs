@@ -33,9 +33,7 @@ namespace TORRILIO.Tests
 
         private string Data(string volume)
         {
-            return new TorrilioVolume(client, volume).Name == volume
-                ? client.RunCommand("vol_list", new System.Collections.Specialized.StringDictionary { { "vol", volume } }).ResultXMLElement.SelectSingleNode("//data/@value").Value
-                : null;
+            return client.RunCommand("vol_list", new System.Collections.Specialized.StringDictionary { { "vol", volume } }).ResultXMLElement.SelectSingleNode("//data/@value").Value;
         }
 
         private string CommitSnapshotOfVol1()

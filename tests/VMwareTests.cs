@@ -54,7 +54,7 @@ namespace TORRILIO.Tests
             File.WriteAllText(inventory, File.ReadAllText(inventory).Replace(oldText, newText));
         }
 
-        private VirtualDevice[] Devices(VMwareClient client)
+        private VirtualDevice[] Devices()
         {
             AppUtil app = AppUtil.initialize();
             app.connect();
@@ -128,7 +128,7 @@ namespace TORRILIO.Tests
             client.AddScsiLunCandidate(vol1.WWN, vol1);
             client.AddScsiLunCandidate(vol1.WWN, vol1);
             client.AddPhDisksToVM();
-            VirtualDisk rdm = Assert.Single(Devices(client).OfType<VirtualDisk>().Where(d => d.backing is VirtualDiskRawDiskMappingVer1BackingInfo));
+            VirtualDisk rdm = Assert.Single(Devices().OfType<VirtualDisk>().Where(d => d.backing is VirtualDiskRawDiskMappingVer1BackingInfo));
             Assert.Equal("02000000006001738001234006532383130", ((VirtualDiskRawDiskMappingVer1BackingInfo)rdm.backing).lunUuid);
             Assert.Equal(1000, rdm.controllerKey);
             Assert.Equal(1, rdm.unitNumber);
@@ -139,7 +139,7 @@ namespace TORRILIO.Tests
             client.AddScsiLunCandidate(vol1.WWN, vol1);
             client.RemovePhDisksFromVM();
             Assert.False(client.IsRDMToVM(lun));
-            Assert.Single(Devices(client).OfType<VirtualDisk>());
+            Assert.Single(Devices().OfType<VirtualDisk>());
         }
 
         [Fact]
@@ -153,7 +153,7 @@ namespace TORRILIO.Tests
             EditInventory("</host>", "<lun uuid=\"0200000000600173800123400663238\" canonicalName=\"eui.0017380012340066\" model=\"2810TORRILIO\" /></host>");
             client.AddScsiLunCandidate(vol2.WWN, vol2);
             client.AddPhDisksToVM();
-            Assert.Equal(2, Devices(client).OfType<VirtualDisk>().Count());
+            Assert.Equal(2, Devices().OfType<VirtualDisk>().Count());
         }
 
         [Fact]
@@ -167,7 +167,7 @@ namespace TORRILIO.Tests
             TorrilioVolume vol1 = Volume("vol1");
             client.AddScsiLunCandidate(vol1.WWN, vol1);
             client.AddPhDisksToVM();
-            VirtualDevice[] devices = Devices(client);
+            VirtualDevice[] devices = Devices();
             ParaVirtualSCSIController added = Assert.Single(devices.OfType<ParaVirtualSCSIController>().Where(c => c.key != 1000));
             Assert.Equal(1, added.busNumber);
             VirtualDisk rdm = devices.OfType<VirtualDisk>().Single(d => d.backing is VirtualDiskRawDiskMappingVer1BackingInfo);
@@ -191,7 +191,7 @@ namespace TORRILIO.Tests
             TorrilioVolume vol1 = Volume("vol1");
             client.AddScsiLunCandidate(vol1.WWN, vol1);
             Assert.Contains("No available PCI bus slot", VimFailure(() => client.AddPhDisksToVM()).InnerException.Message);
-            Assert.Equal(64, Devices(client).Length);
+            Assert.Equal(64, Devices().Length);
         }
     }
 }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Security;
 using System.Text;
 using System.Xml;
@@ -149,7 +150,7 @@ namespace XcliServer
         private List<XmlElement> Entries(string kind, Dictionary<string, string> filter)
         {
             List<XmlElement> entries = new List<XmlElement>();
-            foreach (XmlElement entry in system.SelectNodes(kind))
+            foreach (XmlElement entry in Nodes(kind))
             {
                 bool matches = true;
                 foreach (KeyValuePair<string, string> field in filter)
@@ -162,6 +163,14 @@ namespace XcliServer
                 }
             }
             return entries;
+        }
+
+        /// <summary>
+        /// The system's entries of one kind, in file order.
+        /// </summary>
+        private IEnumerable<XmlElement> Nodes(string kind)
+        {
+            return system.SelectNodes(kind).Cast<XmlElement>();
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace XcliServer
 
         private void AddVolumeCommands()
         {
-            foreach (XmlElement volume in system.SelectNodes("volume"))
+            foreach (XmlElement volume in Nodes("volume"))
             {
                 DefaultVolumeFields(volume);
             }
@@ -73,7 +73,7 @@ namespace XcliServer
 
         private XmlElement Volume(Func<XmlElement, bool> match)
         {
-            XmlElement volume = system.SelectNodes("volume").Cast<XmlElement>().FirstOrDefault(match);
+            XmlElement volume = Nodes("volume").FirstOrDefault(match);
             if (volume == null)
             {
                 throw new CommandFailure(BadVolume, "Volume does not exist");
@@ -112,7 +112,7 @@ namespace XcliServer
 
         private string VolList(Dictionary<string, string> args)
         {
-            IEnumerable<XmlElement> volumes = system.SelectNodes("volume").Cast<XmlElement>();
+            IEnumerable<XmlElement> volumes = Nodes("volume");
             if (args.ContainsKey("vol"))
             {
                 volumes = new[] { Volume(args["vol"]) };
@@ -136,7 +136,7 @@ namespace XcliServer
 
         private string VolListExtended(Dictionary<string, string> args)
         {
-            IEnumerable<XmlElement> volumes = args.ContainsKey("vol") ? new[] { Volume(args["vol"]) } : system.SelectNodes("volume").Cast<XmlElement>();
+            IEnumerable<XmlElement> volumes = args.ContainsKey("vol") ? new[] { Volume(args["vol"]) } : Nodes("volume");
             return List(volumes.Select(volume =>
             {
                 XmlElement exported = system.OwnerDocument.CreateElement("exported_vol");
@@ -162,9 +162,9 @@ namespace XcliServer
         /// </summary>
         private XmlElement CreateSnapshot(XmlElement source, Dictionary<string, string> args)
         {
-            int serial = system.SelectNodes("volume").Cast<XmlElement>().Max(v => int.Parse(v.GetAttribute("serial"))) + 1;
+            int serial = Nodes("volume").Max(v => int.Parse(v.GetAttribute("serial"))) + 1;
             string name = args.TryGetValue("name", out string given) && given != "" ? given : source.GetAttribute("name") + ".snapshot_" + serial.ToString("D5");
-            if (system.SelectNodes("volume").Cast<XmlElement>().Any(v => v.GetAttribute("name") == name))
+            if (Nodes("volume").Any(v => v.GetAttribute("name") == name))
             {
                 throw new CommandFailure("VOLUME_EXISTS", "Volume name already exists");
             }
@@ -204,7 +204,7 @@ namespace XcliServer
         private string VolDelete(Dictionary<string, string> args)
         {
             XmlElement volume = Volume(args["vol"]);
-            if (system.SelectNodes("mapping").Cast<XmlElement>().Any(m => m.GetAttribute("vol") == args["vol"]))
+            if (Nodes("mapping").Any(m => m.GetAttribute("vol") == args["vol"]))
             {
                 throw new CommandFailure("VOLUME_HAS_MAPPING", "Volume is mapped");
             }
@@ -215,11 +215,11 @@ namespace XcliServer
         private string VolRename(Dictionary<string, string> args)
         {
             XmlElement volume = Volume(args["vol"]);
-            if (system.SelectNodes("volume").Cast<XmlElement>().Any(v => v.GetAttribute("name") == args["new_name"]))
+            if (Nodes("volume").Any(v => v.GetAttribute("name") == args["new_name"]))
             {
                 throw new CommandFailure("VOLUME_EXISTS", "Volume name already exists");
             }
-            foreach (XmlElement mapping in system.SelectNodes("mapping"))
+            foreach (XmlElement mapping in Nodes("mapping"))
             {
                 if (mapping.GetAttribute("vol") == args["vol"])
                 {
@@ -238,8 +238,8 @@ namespace XcliServer
             string type = args.ContainsKey("cluster") ? "cluster" : "host";
             string name = args.TryGetValue(type, out string given) ? given : "";
             bool exists = type == "host"
-                ? system.SelectNodes("host").Cast<XmlElement>().Any(h => h.GetAttribute("name") == name)
-                : name != "" && system.SelectNodes("host").Cast<XmlElement>().Any(h => h.GetAttribute("cluster") == name);
+                ? Nodes("host").Any(h => h.GetAttribute("name") == name)
+                : name != "" && Nodes("host").Any(h => h.GetAttribute("cluster") == name);
             if (!exists)
             {
                 throw new CommandFailure(type == "host" ? "HOST_BAD_NAME" : "CLUSTER_BAD_NAME", "No " + type + " named '" + name + "'");
@@ -249,7 +249,7 @@ namespace XcliServer
 
         private IEnumerable<XmlElement> Mappings(Func<XmlElement, bool> match)
         {
-            return system.SelectNodes("mapping").Cast<XmlElement>().Where(match).OrderBy(m => int.Parse(m.GetAttribute("lun")));
+            return Nodes("mapping").Where(match).OrderBy(m => int.Parse(m.GetAttribute("lun")));
         }
 
         private string VolMappingList(Dictionary<string, string> args)
@@ -309,7 +309,7 @@ namespace XcliServer
 
         private string ClusterList(Dictionary<string, string> args)
         {
-            IEnumerable<string> clusters = system.SelectNodes("host").Cast<XmlElement>().Select(h => h.GetAttribute("cluster")).Where(c => c != "").Distinct();
+            IEnumerable<string> clusters = Nodes("host").Select(h => h.GetAttribute("cluster")).Where(c => c != "").Distinct();
             if (args.ContainsKey("cluster"))
             {
                 clusters = clusters.Where(c => c == args["cluster"]);
@@ -318,7 +318,7 @@ namespace XcliServer
             {
                 XmlElement entry = system.OwnerDocument.CreateElement("cluster");
                 entry.SetAttribute("name", cluster);
-                entry.SetAttribute("hosts", string.Join(",", system.SelectNodes("host").Cast<XmlElement>().Where(h => h.GetAttribute("cluster") == cluster).Select(h => h.GetAttribute("name"))));
+                entry.SetAttribute("hosts", string.Join(",", Nodes("host").Where(h => h.GetAttribute("cluster") == cluster).Select(h => h.GetAttribute("name"))));
                 return entry;
             }));
         }
