@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -6,6 +7,7 @@ using Com.IBM.TORRILIO.Leia.Client.XCLI;
 using TORRILIO.Common;
 using TORRILIO.DataModel;
 using TORRILIO.Dialogs;
+using TORRILIO.TORRILIOComponents.Forms;
 using TORRILIO.TORRILIOComponents.Tables;
 using xProvDotNet;
 using Xunit;
@@ -114,6 +116,19 @@ namespace TORRILIO.Tests
                 dialog.setBoxValue("admin", "adminpw", "", true);
                 Assert.False(add.Enabled);
             }
+        }
+
+        [Fact]
+        public void ShownFormSizesItsTableAndClosesQuietlyOnExit()
+        {
+            XGrayOutableForm form = new XGrayOutableForm { Size = new Size(900, 600) };
+            form.Controls.Add(table);
+            form.Show();
+            Application.DoEvents();
+            Assert.Equal(form.Width - WidgetSettings.XTAligment.Width, table.Width);
+            form.Close();
+            // Mono's Application.Exit disposes the closed main form once more.
+            form.Dispose();
         }
 
         [Fact]

@@ -224,6 +224,9 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                     TORRILIOApplication.log.Error(e.Message, e);
                 }
             }
+            catch (ObjectDisposedException) {
+                // Mono's Application.Exit disposes a form that Close already disposed.
+            }
             base.Dispose(disposing);
         }
 

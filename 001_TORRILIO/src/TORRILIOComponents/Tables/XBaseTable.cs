@@ -784,11 +784,12 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 // coordinates to the right of the grid.
                 Parent.Controls.Add(vScroll);
 
-                // Forms report through Activated and ClientSizeChanged, other containers through
-                // SizeChanged.
+                // Forms report through Activated (or Shown, where Activated is never raised) and
+                // ClientSizeChanged, other containers through SizeChanged.
                 if (Parent is Form)
                 {
                     ((Form)Parent).Activated += new EventHandler(Parent_Activated);
+                    ((Form)Parent).Shown += new EventHandler(Parent_Activated);
                     ((Form)Parent).ClientSizeChanged += new EventHandler(XShadowedTable_ClientSizeChanged);
                 }
                 else
