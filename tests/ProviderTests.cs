@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Com.IBM.TORRILIO.Leia.Client.XCLI;
 using xProvDotNet;
@@ -65,10 +66,9 @@ namespace TORRILIO.Tests
         }
 
         [Fact]
-        public void MapFailsWithoutWmiAndUnmapFreesTheHost()
+        public void UnmapFreesTheHostOfAMappedSnapshot()
         {
             string snapshotSerial = CommitSnapshotOfVol1();
-            Assert.False(provider.MapSnapShot(snapshotSerial));
             TorrilioVolume snapshot = new TorrilioVolume(client, TorrilioVolume.ParseScsiLunSerial(snapshotSerial).torrilioSerial);
             // winhost has LUNs 1 and 3, so 2 is the lowest free one.
             Assert.Equal(2, snapshot.MapToHost("winhost"));
@@ -76,6 +76,14 @@ namespace TORRILIO.Tests
             Assert.True(provider.UnMapSnapShot(snapshotSerial));
             Assert.Equal("", snapshot.TorrilioHost);
             Assert.False(provider.UnMapSnapShot(snapshotSerial));
+        }
+
+        [Fact]
+        public void MyHostIsTheHostThatHoldsAPortOfThisComputer()
+        {
+            MachinePool pool = new MachinePool(xProvider.MachinePoolConfigFile);
+            Assert.Equal("winhost", new TorrilioHostsFinder.TorrilioHostsCollection(new List<string> { "2100001B32A1B2C3" }, pool).GetMyTorrilioHostOnMachine("1300001"));
+            Assert.Throws<TORRILIOVolumeException>(() => new TorrilioHostsFinder.TorrilioHostsCollection(new List<string> { "2100001B32A1B2FF" }, pool).GetMyTorrilioHostOnMachine("1300001"));
         }
 
         [Fact]

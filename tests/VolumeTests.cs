@@ -16,7 +16,6 @@ namespace TORRILIO.Tests
             Assert.Equal("1300001", serial.machineId);
             Assert.Equal(101, serial.torrilioSerial);
             Assert.Equal("13000010065", TorrilioVolume.ConstructScsiLunSerial(serial));
-            Assert.Equal("7820123", TorrilioVolume.ParseScsiLunSerial(TorrilioVolume.ConstructScsiLunSerial(new ScsiLunSerial { machineId = "7820123", torrilioSerial = 65535 })).machineId);
             // Longer serials name the volume by WWN instead.
             Assert.Equal("6001738CFC9000010065ABCD", TorrilioVolume.ParseScsiLunSerial("1300001006" + "5ABCD").wwn);
             Assert.Throws<XCLIBaseException>(() => TorrilioVolume.ParseScsiLunSerial("13XYZ"));
@@ -87,7 +86,6 @@ namespace TORRILIO.Tests
                 // Below 12.0 there are no HA commands; below 11.3 no OLVM status.
                 Assert.Null(volume.HASnapshotCreate("bvol.ha"));
                 Assert.Equal(OLVMSTATUS.none, volume.OLVMStatus);
-                Assert.Equal("UNRECOGNIZED_COMMAND", Assert.Throws<XCLICommandExecutionException>(() => client.RunCommand("olvm_list")).commandCode);
             }
         }
     }

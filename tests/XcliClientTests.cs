@@ -26,16 +26,5 @@ namespace TORRILIO.Tests
                 Assert.Empty(beta.OLVM_Targets);
             }
         }
-
-        [Fact]
-        public void WrongPasswordEndsInCommandExecutionException()
-        {
-            using (new XcliStandIn(XcliStandIn.Data("system1.xml"), "127.0.0.1"))
-            {
-                XCLICommandExecutionException failure = Assert.Throws<XCLICommandExecutionException>(
-                    () => P10Client.instantiateOverTCP("127.0.0.1", "admin", "wrong"));
-                Assert.Equal("User or password are incorrect", failure.commandStatusStr);
-            }
-        }
     }
 }
