@@ -17,7 +17,15 @@ namespace ProviderExample
 			string volume = args[1];
 			Console.WriteLine("Init: " + provider.Init());
 			Console.WriteLine("BeginPrepareSnapshot: " + provider.BeginPrepareSnapshot(volume, "{" + Guid.NewGuid() + "}"));
-			Console.WriteLine("CommitSnapshots: " + provider.CommitSnapshots());
+			bool committed = provider.CommitSnapshots();
+			Console.WriteLine("CommitSnapshots: " + committed);
+			if (!committed)
+			{
+				// VSS aborts a shadow set whose commit failed, and stops there.
+				provider.DeleteAbortedSnapshots();
+				Console.WriteLine("DeleteAbortedSnapshots: done");
+				return;
+			}
 			string snapshot = provider.GetSnapshotSerial(volume);
 			Console.WriteLine("GetSnapshotSerial: " + snapshot);
 			provider.PreMapSnapShots();

@@ -17,7 +17,6 @@ namespace VMwareExample
 	{
 		public static void Main(string[] args)
 		{
-			Vim25Api.VimService.InventoryFile = Environment.GetEnvironmentVariable("VIM25_INVENTORY");
 			VMwareICredentialStore store = VMwareCredentialStore.Instance;
 			store.AddPassword(args[0], args[1], args[2]);
 			store.SetTimeout(60000);

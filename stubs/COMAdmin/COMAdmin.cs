@@ -6,29 +6,17 @@ namespace COMAdmin
 {
 	public enum COMAdminAuthenticationLevelOptions
 	{
-		COMAdminAuthenticationDefault = 0,
-		COMAdminAuthenticationNone = 1,
-		COMAdminAuthenticationConnect = 2,
-		COMAdminAuthenticationCall = 3,
-		COMAdminAuthenticationPacket = 4,
-		COMAdminAuthenticationIntegrity = 5,
 		COMAdminAuthenticationPrivacy = 6
 	}
 
 	public enum COMAdminAuthenticationCapabilitiesOptions
 	{
-		COMAdminAuthenticationCapabilitiesNone = 0,
-		COMAdminAuthenticationCapabilitiesSecureReference = 2,
-		COMAdminAuthenticationCapabilitiesStaticCloaking = 32,
-		COMAdminAuthenticationCapabilitiesDynamicCloaking = 64
+		COMAdminAuthenticationCapabilitiesSecureReference = 2
 	}
 
 	public enum COMAdminImpersonationLevelOptions
 	{
-		COMAdminImpersonationAnonymous = 1,
-		COMAdminImpersonationIdentify = 2,
-		COMAdminImpersonationImpersonate = 3,
-		COMAdminImpersonationDelegate = 4
+		COMAdminImpersonationIdentify = 2
 	}
 
 	public interface ICatalogObject

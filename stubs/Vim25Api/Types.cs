@@ -23,18 +23,15 @@ namespace Vim25Api
 
 	public class UserSession
 	{
-		public string userName;
 	}
 
 	public class DynamicProperty
 	{
-		public string name;
 		public object val;
 	}
 
 	public class ObjectContent
 	{
-		public ManagedObjectReference obj;
 		public DynamicProperty[] propSet;
 	}
 
@@ -57,13 +54,10 @@ namespace Vim25Api
 
 	public class PropertyFilterUpdate
 	{
-		public ManagedObjectReference filter;
 	}
 
 	public class UpdateSet
 	{
-		public string version;
-		public PropertyFilterUpdate[] filterSet;
 	}
 
 	public class ScsiLun
@@ -76,7 +70,6 @@ namespace Vim25Api
 
 	public class HostHostBusAdapter
 	{
-		public string device;
 	}
 
 	public class HostFibreChannelHba : HostHostBusAdapter
@@ -117,7 +110,6 @@ namespace Vim25Api
 
 	public enum VirtualDiskCompatibilityMode
 	{
-		virtualMode,
 		physicalMode
 	}
 
@@ -170,7 +162,6 @@ namespace Vim25Api
 
 	public class VirtualMachineConfigInfo
 	{
-		public string name;
 		public VirtualHardware hardware;
 		public long[] npivPortWorldWideName;
 	}
@@ -178,15 +169,13 @@ namespace Vim25Api
 	public enum VirtualDeviceConfigSpecOperation
 	{
 		add,
-		remove,
-		edit
+		remove
 	}
 
 	public enum VirtualDeviceConfigSpecFileOperation
 	{
 		create,
-		destroy,
-		replace
+		destroy
 	}
 
 	public class VirtualDeviceConfigSpec
@@ -205,8 +194,6 @@ namespace Vim25Api
 
 	public enum TaskInfoState
 	{
-		queued,
-		running,
 		success,
 		error
 	}

@@ -1,8 +1,8 @@
 // Stand-in for VMware's vSphere web service proxy (VimService) and the vCenter behind it: a plain
 // in-memory vCenter serving one inventory, loaded from the XML file that VimService.InventoryFile
-// names (set by the caller): one account, hosts with their HBAs and SCSI LUNs, and VMs with their IP
-// addresses and devices. A rescan reads the host's LUNs from the file again, and ReconfigVM_Task
-// applies device changes to the VM.
+// names (by default, the file that the VIM25_INVENTORY environment variable names): one account,
+// hosts with their HBAs and SCSI LUNs, and VMs with their IP addresses and devices. A rescan reads
+// the host's LUNs from the file again, and ReconfigVM_Task applies device changes to the VM.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +16,7 @@ namespace Vim25Api
 		/// <summary>
 		/// The inventory file of the vCenter that every VimService of this process talks to.
 		/// </summary>
-		public static string InventoryFile;
+		public static string InventoryFile = Environment.GetEnvironmentVariable("VIM25_INVENTORY");
 
 		private static Inventory inventory;
 		private bool loggedIn;
@@ -72,7 +72,7 @@ namespace Vim25Api
 				throw new InvalidOperationException("Cannot complete login due to an incorrect user name or password.");
 			}
 			loggedIn = true;
-			return new UserSession { userName = userName };
+			return new UserSession();
 		}
 
 		public void Logout(ManagedObjectReference _this)
@@ -91,9 +91,8 @@ namespace Vim25Api
 				{
 					contents.Add(new ObjectContent
 					{
-						obj = objectSpec.obj,
 						propSet = spec.propSet.SelectMany(propertySpec => propertySpec.pathSet)
-							.Select(path => new DynamicProperty { name = path, val = vcenter.Property(objectSpec.obj, path) }).ToArray()
+							.Select(path => new DynamicProperty { val = vcenter.Property(objectSpec.obj, path) }).ToArray()
 					});
 				}
 			}
@@ -201,7 +200,6 @@ namespace Vim25Api
 			}
 			return new VirtualMachineConfigInfo
 			{
-				name = vm.GetAttribute("name"),
 				hardware = new VirtualHardware { device = devices.ToArray() },
 				npivPortWorldWideName = vm.HasAttribute("npiv")
 					? vm.GetAttribute("npiv").Split(',').Select(wwn => long.Parse(wwn, NumberStyles.HexNumber)).ToArray() : null
@@ -269,8 +267,8 @@ namespace Vim25Api
 					return Reference("HostStorageSystem", "storageSystem-" + Host(mor).GetAttribute("id"));
 				case "HostSystem:config.storageDevice.hostBusAdapter":
 					return Host(mor).SelectNodes("hba").Cast<XmlElement>().Select(hba => hba.GetAttribute("type") == "fc"
-						? (HostHostBusAdapter)new HostFibreChannelHba { device = hba.GetAttribute("device"), portWorldWideName = long.Parse(hba.GetAttribute("wwpn"), NumberStyles.HexNumber) }
-						: new HostInternetScsiHba { device = hba.GetAttribute("device"), iScsiName = hba.GetAttribute("iqn") }).ToArray();
+						? (HostHostBusAdapter)new HostFibreChannelHba { portWorldWideName = long.Parse(hba.GetAttribute("wwpn"), NumberStyles.HexNumber) }
+						: new HostInternetScsiHba { iScsiName = hba.GetAttribute("iqn") }).ToArray();
 				case "Task:info.state":
 					return tasks[mor.Value] == null ? TaskInfoState.success : TaskInfoState.error;
 				case "Task:info.error":

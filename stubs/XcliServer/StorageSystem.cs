@@ -45,7 +45,6 @@ namespace XcliServer
                 { "config_get", ConfigGet },
                 { "version_get", args => "<version value=\"" + Escape(Version) + "\"><system_version value=\"" + Escape(Version) + "\"/></version>" },
                 { "ipinterface_list", args => List(Entries("ipinterface", args)) },
-                { "olvm_list", args => List(Entries("olvm", args)) },
             };
             AddVolumeCommands();
         }

@@ -5,11 +5,8 @@ namespace VMwareSupport.VMwareApp
 	/// </summary>
 	public class VMUtils
 	{
-		private readonly AppUtil _ci;
-
 		public VMUtils(AppUtil ci)
 		{
-			_ci = ci;
 		}
 	}
 }
