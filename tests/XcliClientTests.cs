@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Com.IBM.TORRILIO.Leia.Client.XCLI;
 using Xunit;
 
@@ -24,6 +25,18 @@ namespace TORRILIO.Tests
                 Assert.Equal("1300002", beta.MachineSerial);
                 Assert.Equal("beta", beta.SystemName);
                 Assert.Empty(beta.OLVM_Targets);
+            }
+        }
+
+        [Fact]
+        public void P9ClientReachesASystemWithoutAccountsOverPlainTcp()
+        {
+            using (new XcliStandIn(XcliStandIn.Data("system9.xml"), "127.0.0.13"))
+            {
+                P9Client client = P9Client.instantiateOverTCP(new List<string> { "127.0.0.13" });
+                Assert.Equal("9.2.4", client.SystemVersion);
+                Assert.Equal("1300009", client.MachineSerial);
+                Assert.Equal("127.0.0.13", client.RunCommand("ipinterface_list").ResultXMLElement.SelectSingleNode("//address/@value").Value);
             }
         }
     }

@@ -1,7 +1,9 @@
 // Stand-in for a TORRILIO storage system's XCLI service (not the real system): it speaks XCLI over
-// TLS on a loopback address and answers from one small XML file that describes one system, and
-// from the state that the commands change. Start: XcliServer <system.xml> <address>[:port]
+// TLS on a loopback address, and plain on port 7777 of the same address, and answers from one small
+// XML file that describes one system, and from the state that the commands change.
+// Start: XcliServer <system.xml> <address>[:port]
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -28,8 +30,20 @@ namespace XcliServer
             int port = endpoint.Length > 1 ? int.Parse(endpoint[1]) : 7778;
             X509Certificate2 certificate = SelfSignedCertificate();
             TcpListener listener = new TcpListener(IPAddress.Parse(endpoint[0]), port);
+            TcpListener plainListener = new TcpListener(IPAddress.Parse(endpoint[0]), 7777);
             listener.Start();
-            Console.WriteLine("listening on " + listener.LocalEndpoint);
+            plainListener.Start();
+            Console.WriteLine("listening on " + listener.LocalEndpoint + " and, without TLS, on " + plainListener.LocalEndpoint);
+            Task.Run(() => Accept(plainListener, null, system));
+            Accept(listener, certificate, system);
+            return 0;
+        }
+
+        /// <summary>
+        /// Serves each connection of the listener, over TLS where a certificate is given.
+        /// </summary>
+        private static void Accept(TcpListener listener, X509Certificate2 certificate, StorageSystem system)
+        {
             while (true)
             {
                 TcpClient connection = listener.AcceptTcpClient();
@@ -46,17 +60,17 @@ namespace XcliServer
         }
 
         /// <summary>
-        /// One TLS session a connection, one request after another; a request ends where what was
-        /// read parses as XML.
+        /// One session a connection (a TLS session where a certificate is given), one request after
+        /// another; a request ends where what was read parses as XML.
         /// </summary>
         private static void Serve(TcpClient connection, X509Certificate2 certificate, StorageSystem system)
         {
             using (connection)
-            using (SslStream stream = new SslStream(connection.GetStream()))
+            using (Stream stream = certificate == null ? connection.GetStream() : new SslStream(connection.GetStream()))
             {
                 try
                 {
-                    stream.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                    (stream as SslStream)?.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
                     byte[] buffer = new byte[4096];
                     StringBuilder request = new StringBuilder();
                     int read;

@@ -1,7 +1,8 @@
 // Stand-in for a TORRILIO storage system (not the real system): the state of one system, loaded from
 // its XML file, and the XCLI commands computed from it. The file's root element carries serial, name,
-// version, machine_type, machine_model, user and password; its children are the system's entries
-// (ipinterface, olvm, ...), each with its fields as attributes.
+// version, machine_type, machine_model, user and password (a system without user has no accounts and
+// answers requests without them); its children are the system's entries (ipinterface, olvm, ...), each
+// with its fields as attributes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -73,8 +74,9 @@ namespace XcliServer
             Dictionary<string, string> args = Values(request, "argument");
             try
             {
-                if (!options.TryGetValue("user", out string user) || user != system.GetAttribute("user")
-                    || !options.TryGetValue("password", out string password) || password != system.GetAttribute("password"))
+                if (system.HasAttribute("user")
+                    && (!options.TryGetValue("user", out string user) || user != system.GetAttribute("user")
+                        || !options.TryGetValue("password", out string password) || password != system.GetAttribute("password")))
                 {
                     throw new CommandFailure("USER_NOT_AUTHENTICATED", "User or password are incorrect");
                 }
