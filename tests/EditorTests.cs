@@ -51,6 +51,13 @@ namespace TORRILIO.Tests
             int row = Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["System Serial"].Value == serial).Index;
             OnCellMouseDown(new DataGridViewCellMouseEventArgs(0, row, 1, 1, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0)));
         }
+
+        public void DragHeader(int fromX, int toX)
+        {
+            OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, fromX, 5, 0));
+            OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, toX, 5, 0));
+            OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, toX, 5, 0));
+        }
     }
 
     public class EditorTests : IClassFixture<EditorFixture>
@@ -85,9 +92,12 @@ namespace TORRILIO.Tests
         public void NewSystemIsAddedToTableAndFile()
         {
             AddSystemDialogResult result = new AddSystemDialogResult { hostName = "127.0.0.1", userName = "admin", password = "adminpw", enableReplicatedSnapshots = true };
+            table.Press("1300002");
             Assert.True(controller.AddSystem(ref result));
             try
             {
+                // The row menu now acts on the added row, not on the one pressed before.
+                Assert.True(controller.GetCreateMirrorSnapshotsStatus());
                 Assert.Equal(new object[] { "1300001", "alpha", "12.3.0", "127.0.0.1", "admin", "Enabled", "gamma" },
                     table.SelectedRows[0].Cells.Cast<DataGridViewCell>().Select(cell => cell.Value).ToArray());
                 // gamma is no system of the pool, so the OLVM note is due.
@@ -129,6 +139,23 @@ namespace TORRILIO.Tests
             form.Close();
             // Mono's Application.Exit disposes the closed main form once more.
             form.Dispose();
+        }
+
+        [Fact]
+        public void HeaderDragsStopAtTheColumnMinimumAndIgnoreThePlaceAfterTheColumns()
+        {
+            typeof(XHeaderCell).GetProperty("CanResize").SetValue(null, true);
+            try
+            {
+                int right = 5 + table.Columns.Cast<DataGridViewColumn>().Sum(column => column.Width);
+                table.DragHeader(right + 20, right + 60);
+                table.DragHeader(20, -1000);
+                Assert.Equal(table.Columns[0].MinimumWidth, table.Columns[0].Width);
+            }
+            finally
+            {
+                typeof(XHeaderCell).GetProperty("CanResize").SetValue(null, false);
+            }
         }
 
         [Fact]

@@ -54,6 +54,16 @@ namespace TORRILIO.Tests
             File.WriteAllText(inventory, File.ReadAllText(inventory).Replace(oldText, newText));
         }
 
+        /// <summary>
+        /// Fills the controller's 15 slots (unit 7 is its own).
+        /// </summary>
+        private void FillController()
+        {
+            string disks = string.Concat(new[] { 1, 2, 3, 4, 5, 6, 8, 9, 10, 11, 12, 13, 14, 15 }.Select(unit =>
+                "<disk key=\"" + (2000 + unit) + "\" controller=\"1000\" unit=\"" + unit + "\" capacityInKB=\"1024\" file=\"d" + unit + ".vmdk\" />"));
+            EditInventory("</vm>", disks + "</vm>");
+        }
+
         private VirtualDevice[] Devices()
         {
             AppUtil app = AppUtil.initialize();
@@ -159,10 +169,7 @@ namespace TORRILIO.Tests
         [Fact]
         public void NewControllerOfTheSameTypeTakesDisksWhenSlotsRunOut()
         {
-            // Fill the controller's 15 slots (unit 7 is its own).
-            string disks = string.Concat(new[] { 1, 2, 3, 4, 5, 6, 8, 9, 10, 11, 12, 13, 14, 15 }.Select(unit =>
-                "<disk key=\"" + (2000 + unit) + "\" controller=\"1000\" unit=\"" + unit + "\" capacityInKB=\"1024\" file=\"d" + unit + ".vmdk\" />"));
-            EditInventory("</vm>", disks + "</vm>");
+            FillController();
             VMwareClient client = new VMwareClient();
             TorrilioVolume vol1 = Volume("vol1");
             client.AddScsiLunCandidate(vol1.WWN, vol1);
@@ -173,6 +180,47 @@ namespace TORRILIO.Tests
             VirtualDisk rdm = devices.OfType<VirtualDisk>().Single(d => d.backing is VirtualDiskRawDiskMappingVer1BackingInfo);
             Assert.Equal(added.key, rdm.controllerKey);
             Assert.Equal(0, rdm.unitNumber);
+        }
+
+        [Fact]
+        public void NewControllersOfOneReconfigureTakeKeysOfTheirOwn()
+        {
+            // Sixteen LUNs more than the full controller holds need two new controllers.
+            FillController();
+            string[] wwns = Enumerable.Range(0, 16).Select(n => "00173800AB0000" + n.ToString("X2")).ToArray();
+            EditInventory("</host>", string.Concat(wwns.Select(wwn => "<lun uuid=\"020000000060" + wwn + "\" canonicalName=\"eui." + wwn + "\" model=\"2810TORRILIO\" />")) + "</host>");
+            VMwareClient client = new VMwareClient();
+            TorrilioVolume vol1 = Volume("vol1");
+            foreach (string wwn in wwns)
+            {
+                client.AddScsiLunCandidate(wwn, vol1);
+            }
+            client.AddPhDisksToVM();
+            Assert.Equal(new[] { 1, 2 }, Devices().OfType<ParaVirtualSCSIController>().Where(c => c.key != 1000).Select(c => c.busNumber));
+        }
+
+        [Fact]
+        public void CredentialStoreWaitsForAHeldFileAndRecoversFromACorruptOne()
+        {
+            VMwareICredentialStore store = VMwareCredentialStore.Instance;
+            string file = Path.Combine(XcliStandIn.Root, "tests", "etc", "vicredentials.xml");
+            FileStream held = File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            System.Threading.Tasks.Task release = System.Threading.Tasks.Task.Delay(1000).ContinueWith(delay => held.Dispose());
+            try
+            {
+                Assert.Equal("127.0.0.1", store.GetHost());
+            }
+            finally
+            {
+                release.Wait();
+            }
+
+            // The user removes a corrupt file and stores the credential again, as the store says.
+            File.WriteAllText(file, "not a credential file");
+            Assert.ThrowsAny<Exception>(() => store.GetHost());
+            File.Delete(file);
+            store.AddPassword("127.0.0.1", "vcadmin", "vcpw");
+            Assert.Equal("vcadmin", store.GetUsername());
         }
 
         [Fact]

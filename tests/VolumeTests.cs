@@ -40,6 +40,7 @@ namespace TORRILIO.Tests
                 Assert.Equal("vol1", copy.MasterVolume);
                 copy.Unlock();
                 copy.Name = "vol1.renamed";
+                Assert.Equal("vol1.renamed", copy.Name);
                 TorrilioVolume renamed = new TorrilioVolume(client, copy.WWN, true);
                 Assert.Equal("vol1.renamed", renamed.Name);
                 Assert.Throws<TORRILIOVolumeException>(() => renamed.Rename("vol2"));

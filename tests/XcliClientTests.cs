@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Net;
 using Com.IBM.TORRILIO.Leia.Client.XCLI;
 using Xunit;
 
@@ -25,6 +27,33 @@ namespace TORRILIO.Tests
                 Assert.Equal("1300002", beta.MachineSerial);
                 Assert.Equal("beta", beta.SystemName);
                 Assert.Empty(beta.OLVM_Targets);
+            }
+        }
+
+        [Fact]
+        public void ACommandTheSystemRefusesIsSentOnlyOnce()
+        {
+            using (new XcliStandIn(XcliStandIn.Data("system1.xml"), "127.0.0.1"))
+            {
+                CountingTransport transport = new CountingTransport("127.0.0.1");
+                P10Client client = new P10Client(transport, "admin", "adminpw");
+                StringDictionary volumeArgs = new StringDictionary();
+                volumeArgs.Add("vol", "missing");
+                Assert.Throws<XCLICommandExecutionException>(() => client.RunCommand("vol_delete", volumeArgs));
+                Assert.Equal(1, transport.Sent);
+            }
+        }
+
+        private class CountingTransport : SSLTCPTransport
+        {
+            public int Sent;
+
+            public CountingTransport(string address) : base(new List<string> { address }) { }
+
+            protected override string sendCommandToSingleAserver(IPEndPoint aServer, string raw_xml, int timeout)
+            {
+                Sent++;
+                return base.sendCommandToSingleAserver(aServer, raw_xml, timeout);
             }
         }
 

@@ -361,8 +361,8 @@ namespace VMwareSupport
         }
 
         /// <summary>
-        /// Errors are logged and swallowed, so a failure reads as an empty list, meaning "not
-        /// mapped".
+        /// Errors are logged and passed on, so a failure never reads as an empty list, meaning
+        /// "not mapped".
         /// </summary>
         private List<String> GetRDMListForCurrentVM()
         {
@@ -389,6 +389,7 @@ namespace VMwareSupport
             catch (Exception e)
             {
                 logger.Fatal("Error in getting whether this snapshot is a Raw Disk Mapping to current VM: ", e);
+                throw;
             }
             return rdmUUIDs;
         }
@@ -461,9 +462,16 @@ namespace VMwareSupport
             {
                 logger.Fatal(e.Message);
                 // The rollback reuses the same candidate list, so it must run before the finally
-                // clears it. If the rollback itself throws, that exception replaces the original
-                // one.
-                RDMOperation(Operation.remove);
+                // clears it. If the rollback itself throws, that is logged and the original
+                // error is the one passed on.
+                try
+                {
+                    RDMOperation(Operation.remove);
+                }
+                catch (Exception rollbackError)
+                {
+                    logger.Fatal("Rollback failed: " + rollbackError.Message);
+                }
                 throw new VimException(String.Format("Failed to attached RDM volumes to VM '{0}'", virtualMachineName), e);
             }
             finally
@@ -835,8 +843,9 @@ namespace VMwareSupport
                         logger.Debug("SCSI Controller bus number: " + ctlr.busNumber);
                         ctlr_buses_pool.Remove(ctlr.busNumber);
 
-                        //We use -1 in order to avoid the issue that other device may occupy a key
-                        ctlr.key = -1;
+                        // Negative temporary keys, -1, -2 and so on, so that no other device's key is
+                        // taken and no two new controllers share one
+                        ctlr.key = -1 - i;
                         spec.device = ctlr;
                         virtualDeviceConfigSpecArray[i] = spec;
                     }

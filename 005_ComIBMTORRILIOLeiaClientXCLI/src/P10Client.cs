@@ -63,7 +63,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 
 		public double SystemVersionAsDouble
 		{
-			get { return double.Parse(systemVersion.Substring(0, 4), CultureInfous); }
+			get { string[] parts = systemVersion.Split('.'); return double.Parse(parts[0] + "." + (parts.Length > 1 ? parts[1] : "0"), CultureInfous); }
 		}
 
 		public string MachineLongId

@@ -17,7 +17,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 XmlElement resultElement = (XmlElement)xmlResponse.SelectSingleNode(RETURN_PATH);
                 if (resultElement == null)
                 {
-                    emptyResultMessage = xmlResponse.SelectSingleNode(COMMAND_PATH + "//empty_table_message/@value").Value;
+                    emptyResultMessage = xmlResponse.SelectSingleNode(COMMAND_PATH + "//empty_table_message/@value")?.Value;
                 }
                 return resultElement;
             }

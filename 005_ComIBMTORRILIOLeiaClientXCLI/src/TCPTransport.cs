@@ -358,8 +358,9 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                     }
                     catch (XCLICommandExecutionException e)
                     {
-                        lastException = e;
+                        // The server ran the command, so it is not sent again.
                         logger.Debug("XCLI command failed to execute:\n" + e.Message);
+                        throw;
                     }
                     catch (Exception e)
                     {

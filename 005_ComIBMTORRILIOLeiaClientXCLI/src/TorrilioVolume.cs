@@ -382,13 +382,15 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 // Escapes backslashes first and then quotes, so the WQL string literal stays
                 // intact. A null serial is queried as "".
                 string escapedSerial = (lunSerial ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia WHERE SerialNumber ='" + escapedSerial + "'");
-                ManagementObjectCollection queryCollection = query.Get();
-                // Any matching physical medium counts, whatever the number of matches.
-                if (queryCollection.Count > 0)
-                    return true;
-                else
-                    return false;
+                using (ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia WHERE SerialNumber ='" + escapedSerial + "'"))
+                using (ManagementObjectCollection queryCollection = query.Get())
+                {
+                    // Any matching physical medium counts, whatever the number of matches.
+                    if (queryCollection.Count > 0)
+                        return true;
+                    else
+                        return false;
+                }
             }
             catch (Exception ex)
             {
@@ -440,6 +442,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 StringDictionary args = new StringDictionary();
                 args.Add("i-am-sure", "yes");
                 client.RunCommand("vol_rename", volumeArgs, args);
+                name = newName;
             }
             catch (XCLICommandExecutionException ex)
             {

@@ -304,6 +304,11 @@ namespace Vim25Api
 			List<VirtualDevice> devices = config.hardware.device.Select(Copy).ToList();
 			try
 			{
+				// Each device that a spec adds has a key of its own, a negative one standing in until vCenter gives it one.
+				if ((spec.deviceChange ?? new VirtualDeviceConfigSpec[0]).Where(c => c.operation == VirtualDeviceConfigSpecOperation.add).GroupBy(c => c.device.key).Any(g => g.Count() > 1))
+				{
+					throw new InvalidOperationException("Two new devices share one key");
+				}
 				foreach (VirtualDeviceConfigSpec change in spec.deviceChange ?? new VirtualDeviceConfigSpec[0])
 				{
 					if (change.operation == VirtualDeviceConfigSpecOperation.add)

@@ -127,7 +127,8 @@ namespace VMwareSupport.CredentialStore
 		}
 
         /// <summary>
-        /// Starts true. LoadCredentialsDocument and ValidationCallBack only ever set it to false.
+        /// Starts true. LoadCredentialsDocument sets it true again before each load, and it and
+        /// ValidationCallBack set it false when that file is invalid.
         /// </summary>
         private bool isValidCredential = true;
 
@@ -929,6 +930,7 @@ namespace VMwareSupport.CredentialStore
 			// Rewind first, since the stream may have just been written by
 			// InitializeCredentialsDocument and sit at its end.
 			credentialsFile.Position = 0;
+			this.isValidCredential = true;
 			try
 			{
 				credentialsXmlDocument.Load(credentialsFile);
@@ -1003,8 +1005,14 @@ namespace VMwareSupport.CredentialStore
 				}
 				catch (UnauthorizedAccessException)
 				{
-					// Only UnauthorizedAccessException is retried. Any other exception from
-					// File.Open, including one for a missing file, propagates at once.
+					// UnauthorizedAccessException and a sharing violation are retried. Any other
+					// exception from File.Open, including one for a missing file, propagates at once.
+					System.Threading.Thread.Sleep(VMwareCredentialStore.aquireLockSleepIntervalMilliseconds);
+					continue;
+				}
+				catch (IOException e) when (e.HResult == unchecked((int)0x80070020))
+				{
+					// A sharing violation: another process or thread holds the file open.
 					System.Threading.Thread.Sleep(VMwareCredentialStore.aquireLockSleepIntervalMilliseconds);
 					continue;
 				}

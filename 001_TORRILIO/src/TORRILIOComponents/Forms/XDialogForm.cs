@@ -236,7 +236,9 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                     mousePrev = p;
                     moving = true;
                     // The owner paints a copy of this frame as a shadow while dragging.
-                    parent.SetChildShadow(BackgroundImage);
+                    if (parent != null) {
+                        parent.SetChildShadow(BackgroundImage);
+                    }
                 }
             }
         }
@@ -254,7 +256,9 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                 // After a drag, clear the shadow and clip region so the whole frame paints again.
                 if (Visible) {
                     refreshRegion = null;
-                    parent.SetChildShadow(null);
+                    if (parent != null) {
+                        parent.SetChildShadow(null);
+                    }
                     Region = null;
                     Invalidate();
                 }
@@ -363,8 +367,8 @@ namespace TORRILIO.TORRILIOComponents.Forms {
          * Prevents bugs when this form is activated by clicking it.
          */
         protected override void OnActivated(EventArgs e) {
-            if (Parent != null) {
-                Parent.BringToFront();
+            if (parent != null) {
+                parent.BringToFront();
             }
             base.OnActivated(e);
         }

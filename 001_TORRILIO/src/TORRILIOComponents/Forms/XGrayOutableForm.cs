@@ -62,8 +62,8 @@ namespace TORRILIO.TORRILIOComponents.Forms {
 
         /// <summary>
         /// true snapshots and darkens the form, hides all child controls, locks the size and turns
-        /// off maximize. false restores all of that. Setting true again while disabled changes
-        /// nothing.
+        /// off maximize. false restores all of that. Setting true again while disabled, or false
+        /// while enabled, changes nothing.
         /// </summary>
         public bool Disabled {
             get { return disabled; }
@@ -107,7 +107,7 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                 /*
                  * disabled to enabled
                  */
-                else {
+                else if (disabled) {
                     foreach (Control c in Controls) {
                         try {
                             c.Visible = states[c];
@@ -118,7 +118,9 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                             }
                         }
                     }
+                    Image greyed = BackgroundImage;
                     BackgroundImage = savedBackGround;
+                    greyed.Dispose();
                     MinimumSize = prevMin;
                     MaximumSize = prevMax;
                     MaximizeBox = prevMaxBox;

@@ -21,10 +21,10 @@ namespace TORRILIO.TORRILIOComponents.Panels
         protected void Init()
         {
             this.DoubleBuffered = true;
+            SizeChanged += new EventHandler(XInternalWindow_SizeChanged);
             Size = new System.Drawing.Size(522, 170);
             TabIndex = 0;
             BackColor = Color.Transparent;
-            SizeChanged += new EventHandler(XInternalWindow_SizeChanged);
         }
         /// <summary>
         /// Runs on every resize, including the one made by Init, so each size change creates a
@@ -61,8 +61,10 @@ namespace TORRILIO.TORRILIOComponents.Panels
                 TORRILIOTextBox textBox;
                 for (int i = 0; i < entries.Length; i++)
                 {
-                    textBox = (TORRILIOTextBox)entries[i].Value;
-                    textBox.Location = new Point(Width - 212 - 65, 41 + 29 * i);
+                    // Entries that construction skipped are skipped here too.
+                    textBox = entries[i].Value as TORRILIOTextBox;
+                    if (textBox != null)
+                        textBox.Location = new Point(Width - 212 - 65, 41 + 29 * i);
 
                 }
             }

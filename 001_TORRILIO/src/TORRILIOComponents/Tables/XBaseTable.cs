@@ -38,11 +38,11 @@ namespace TORRILIO.TORRILIOComponents.Tables
         private Point resizingLastPos;
         private Cursor lastCursor;
 
-        public XBaseTable() { }
+        public XBaseTable() : this("") { }
 
         /// <summary>
-        /// Only this constructor runs Init. The parameterless one sets up no scroll bar, shadows,
-        /// flick blocker or handlers.
+        /// Runs Init, which sets up the scroll bar, shadows, flick blocker and handlers; the
+        /// parameterless constructor comes here with an empty name.
         /// </summary>
         public XBaseTable(string name)
         {
@@ -211,9 +211,9 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 //Checj if size it is enough to show all the rows.
                 if (Height < (Rows.Count * RowTemplate.Height))
                 {
-                    // Trims to whole rows plus the header by integer division. Height 200 with
-                    // 22-px rows and a 30-px header gives 9 * 22 + 30 = 228.
-                    int hh = ((Height / RowTemplate.Height) * RowTemplate.Height) + ColumnHeadersHeight;
+                    // Trims the room below the header to whole rows by integer division. Height
+                    // 200 with 22-px rows and a 30-px header gives 7 * 22 + 30 = 184.
+                    int hh = (((Height - ColumnHeadersHeight) / RowTemplate.Height) * RowTemplate.Height) + ColumnHeadersHeight;
                     Height = hh;
                 }
 
@@ -547,12 +547,13 @@ namespace TORRILIO.TORRILIOComponents.Tables
             {
                 Focus();
             }
-            if (isResizing)
+            // A press right of the last column picks no column to widen.
+            if (isResizing && resizedColumn < Columns.Count)
             {
-                // Width changes by the distance moved since the last event. Moving from x 200 to
-                // 215 widens the column by 15.
+                // Width changes by the distance moved since the last event, down to the column's
+                // minimum. Moving from x 200 to 215 widens the column by 15.
                 int x = resizingLastPos.X - e.X;
-                Columns[resizedColumn].Width -= x;
+                Columns[resizedColumn].Width = Math.Max(Columns[resizedColumn].MinimumWidth, Columns[resizedColumn].Width - x);
                 resizingLastPos = e.Location;
             }
             base.OnMouseMove(e);

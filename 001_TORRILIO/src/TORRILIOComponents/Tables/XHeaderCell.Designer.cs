@@ -87,6 +87,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
             get { return images; }
             set
             {
+                images = value;
                 cellHeaderImage = new Bitmap(WidgetSettings.ColumnHeadersWidth, WidgetSettings.ColumnHeadersHeight);
                 ImageUtils.CreateImageRepeatedly(value[Middle], cellHeaderImage, true);
             }

@@ -26,13 +26,15 @@ namespace TORRILIO.TORRILIOComponents.Tables
         {
             get
             {
-                // Null when no row is selected. Header texts become keys, so they must be distinct
-                // and non-null or Add throws.
-                Dictionary<string, Object> data = selectedRowindex != -1 ? new Dictionary<string, object>() : null;
+                // Null when no row is selected. The data is the selected row's, which rows added,
+                // removed or sorted since the press may have moved. Header texts become keys, so
+                // they must be distinct and non-null or Add throws.
+                bool rowSelected = selectedRowindex != -1 && SelectedRows.Count > 0;
+                Dictionary<string, Object> data = rowSelected ? new Dictionary<string, object>() : null;
 
-                if (selectedRowindex != -1)
+                if (rowSelected)
                 {
-                    DataGridViewCellCollection cells = Rows[selectedRowindex].Cells;
+                    DataGridViewCellCollection cells = SelectedRows[0].Cells;
 
                     foreach (DataGridViewCell cell in cells)
                     {

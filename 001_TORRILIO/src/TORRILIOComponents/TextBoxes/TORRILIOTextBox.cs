@@ -134,19 +134,17 @@ namespace torrilio.src.TORRILIOComponents.TextBoxes
             }
 
             /// <summary>
-            /// Enter and Escape are raised as KeyDown and marked handled, which stops the
+            /// Enter and Escape, already raised as KeyDown, are marked handled, which stops the
             /// single-line TextBox beep.
             /// </summary>
             protected override void OnKeyPress(KeyPressEventArgs e)
             {
                 if (e.KeyChar == '\r')
                 {
-                    container.textBox_KeyDown(this, new KeyEventArgs(Keys.Enter));
                     e.Handled = true;
                 }
                 else if (e.KeyChar == (char)27)
                 {
-                    container.textBox_KeyDown(this, new KeyEventArgs(Keys.Escape));
                     e.Handled = true;
                 }
                 base.OnKeyPress(e);

@@ -58,6 +58,12 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
         private Dictionary<Bitmap, Bitmap> bitmapsCache;
 
         /// <summary>
+        /// The images that StretchVertically stretches, read once: each read of a resource gives a
+        /// new bitmap, which would never hit bitmapsCache.
+        /// </summary>
+        private readonly Bitmap track = Resources.track, tumbHBlueCenter = Resources.tumbHBlueCenter, tumbHCenter = Resources.tumbHCenter;
+
+        /// <summary>
         /// This field is used to avoid <see cref="XVerticalScrollBar.ValueChanged"/> was raised permanently when <see cref="XVerticalScrollBar.UpdateValue"/> is executed.
         /// </summary>
         private bool mouseDown;
@@ -107,10 +113,10 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             set
             {
                 moValue = value;
-                // The range is 0 to Maximum - LargeChange; Minimum is not used. The upper check
+                // The range is 0 to Maximum - LargeChange; Minimum is not used. The lower check
                 // runs second, so it wins when LargeChange is greater than Maximum.
-                if (value < 0) { moValue = 0; }
                 if (value > Maximum - LargeChange) { moValue = Maximum - LargeChange; }
+                if (moValue < 0) { moValue = 0; }
                 SetThubmRectangle();
                 Invalidate();
             }
@@ -131,7 +137,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                 if (base.AutoSize)
                 {
                     // The bar is as wide as the up arrow image.
-                    Width = UpArrowRect.Width;
+                    Width = Resources.TopArrow.Width;
                 }
             }
         }
@@ -271,7 +277,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             Graphics g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            g.DrawImage(StretchVertically(Resources.track, Height), 0, 0, Width, Height);
+            g.DrawImage(StretchVertically(track, Height), 0, 0, Width, Height);
             if (selected[Area.UpArrow])
             {
                 g.DrawImage(Resources.TopArrowBlue, UpArrowRect);
@@ -305,14 +311,14 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             if (selected[Area.Thumb])
             {
                 g.DrawImage(Resources.tumbHBlueTop, ThumbRect.Left, ThumbRect.Top, thumbRect.Width, Resources.tumbHBlueTop.Height);
-                Bitmap stretch = StretchVertically(Resources.tumbHBlueCenter, thumbRect.Height);
+                Bitmap stretch = StretchVertically(tumbHBlueCenter, thumbRect.Height);
                 g.DrawImage(stretch, thumbRect);
                 g.DrawImage(Resources.tumbHBlueBottom, ThumbRect.Left, ThumbRect.Bottom - Resources.tumbHBlueBottom.Height, thumbRect.Width, Resources.tumbHBlueBottom.Height);
             }
             else
             {
                 g.DrawImage(Resources.tumbHTop, ThumbRect.Left, ThumbRect.Top, thumbRect.Width, Resources.tumbHTop.Height);
-                Bitmap stretch = StretchVertically(Resources.tumbHCenter, thumbRect.Height);
+                Bitmap stretch = StretchVertically(tumbHCenter, thumbRect.Height);
                 g.DrawImage(stretch, thumbRect);
                 g.DrawImage(Resources.tumbHBottom, ThumbRect.Left, ThumbRect.Bottom - Resources.tumbHBottom.Height, thumbRect.Width, Resources.tumbHBottom.Height);
             }
@@ -391,17 +397,17 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                     // Track 166 gives 60. The value is always taken from oldValue at the press,
                     // not added up, so rounding does not drift.
                     moValue = oldValue + (int)(yDelta * Maximum / (float)Track);
-                    if (moValue < 0)
+                    if (moValue > Maximum - LargeChange)
                     {
-                        moValue = 0;
+                        moValue = Maximum - LargeChange;
                         // At a limit the drag reference moves to the pointer, so turning back
                         // moves the thumb at once instead of first making up the overshoot.
                         prevMouseDown = e.Location;
                         oldValue = moValue;
                     }
-                    if (moValue > Maximum - LargeChange)
+                    if (moValue < 0)
                     {
-                        moValue = Maximum - LargeChange;
+                        moValue = 0;
                         prevMouseDown = e.Location;
                         oldValue = moValue;
                     }
@@ -571,8 +577,8 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             // Each pass moves Value by one SmallChange step about every 50 ms. The loop runs only
             // while mouseDown stays true. For the track (Area.None, which has no key in selected)
             // it also needs the pointer to stay off every part; for an arrow, that arrow must stay
-            // selected. Only the DoEvents calls let OnMouseUp and OnMouseMove run and change those
-            // flags; without them the loop would never end.
+            // selected. The DoEvents calls let OnMouseUp and OnMouseMove run and change those
+            // flags, and after each step the selected flags are read again at the pointer.
             while (((button == Area.None) && (!selected.ContainsValue(true)) ||
                 (selected.ContainsKey(button) && (selected[button]))) &&
                 mouseDown)
@@ -582,6 +588,8 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                 ValueChanged?.Invoke(this, null);
                 Thread.Sleep(50);
                 Application.DoEvents();
+                // The thumb may have moved under a pointer that stands still.
+                getSelctedRect(PointToClient(MousePosition));
             }
         }
     }
