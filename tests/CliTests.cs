@@ -1,5 +1,8 @@
+using System.Collections;
+using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using xProvDotNet;
 using Xunit;
 
@@ -72,6 +75,14 @@ namespace TORRILIO.Tests
             Assert.Contains("System removed 1300002", Run(out exitCode, "/d", "1300002"));
             Assert.Contains("System with serial 1300002 not found", Run(out exitCode, "/d", "1300002"));
             Assert.DoesNotContain("1300002", File.ReadAllText(pool));
+        }
+
+        [Fact]
+        public void ConfigureStepsRunWithoutWaitingForAUser()
+        {
+            // /c and setup packages run the installer unattended.
+            Task install = Task.Run(() => new xProvInstaller { Context = new InstallContext(null, new string[0]) }.Install(new Hashtable()));
+            Assert.True(install.Wait(20000));
         }
 
         [Fact]

@@ -344,9 +344,7 @@ namespace TORRILIO.Common
                 Console.WriteLine("ESXi Server or vCenter URL: " + url);
                 Console.WriteLine("ESXi Server or vCenter User: " + user);
                 Console.WriteLine("ESXi Server or vCenter Connection Timeout: " + timeout);
-                // The format string has only placeholders {0} and {1}, so the timeout argument is
-                // not included in this log line.
-                logger.Info(string.Format("ESXi Server or vCenter URL: '{0}', ESXi Server or vCenter User: '{1}', ESXi Server or vCenter Connection Timeout", url, user, timeout));
+                logger.Info(string.Format("ESXi Server or vCenter URL: '{0}', ESXi Server or vCenter User: '{1}', ESXi Server or vCenter Connection Timeout: '{2}'", url, user, timeout));
                 logger.Info("Successfully listed ESXi Server or vCenter information.");
             }
             catch (VMwareCredentialStoreException ex)

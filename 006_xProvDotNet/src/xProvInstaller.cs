@@ -55,7 +55,7 @@ namespace xProvDotNet
 		public xProvInstaller()
 		{
 			Debug.WriteLine("xProvInstaller: Constructor()");
-			MessageBox.Show("Starting XprovDotNet part");
+			Debug.WriteLine("Starting XprovDotNet part");
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace xProvDotNet
 		public override void Commit(IDictionary savedState)
 		{
 			Debug.WriteLine("xProvInstaller: Commit");
-			MessageBox.Show("Before Commit");
+			Debug.WriteLine("Before Commit");
 			base.Commit(savedState);
 
 			if (Context != null)
@@ -95,11 +95,11 @@ namespace xProvDotNet
 				}
 				//Store the provider configuration path.
 				xProvider.MachinePoolConfigFile = machinepool;
-				MessageBox.Show("Before RegAsm");
+				Debug.WriteLine("Before RegAsm");
 				// The pool path is stored in the registry before COM registration and the COM+
 				// application, so the provider can read it as soon as it is loaded.
 				RegAsmSelf();
-				MessageBox.Show("Before InstallProvider");
+				Debug.WriteLine("Before InstallProvider");
 				InstallProvider(targetdir);
 				// Runs after the path is resolved, because the permissions are set on the folder
 				// that holds the configuration file, not on the file itself.
@@ -135,7 +135,7 @@ namespace xProvDotNet
 			Debug.WriteLine("xProvInstaller: Install");
 			DumpInstallContext();
 			Debug.Flush(); 
-			MessageBox.Show("Before Install");
+			Debug.WriteLine("Before Install");
 			base.Install(stateSaver);
 			Debug.WriteLine("xProvInstaller: Install - Done");
 		}

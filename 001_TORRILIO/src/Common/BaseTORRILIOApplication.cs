@@ -30,6 +30,7 @@ namespace TORRILIO.Common
                 string rep = root.GetValue(xProvider.MachinePoolRegistryKey) as string;
                 if (rep != null)
                     Repository = rep;
+                root.Close();
             }
         }
     }

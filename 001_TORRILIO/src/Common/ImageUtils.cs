@@ -36,6 +36,7 @@ namespace TORRILIO.Common
             {
                 g.DrawImage(tmp, new Point(i, 0));
             }
+            g.Dispose();
 
             if (!isHorizontal)
             {
@@ -256,10 +257,12 @@ namespace TORRILIO.Common
 
         private static SizeF GetStringSize(string text, string fontFamily, double fontSize)
         {
-            // A new Font is created on every call.
-            Font f = new Font(new FontFamily(fontFamily), (float)fontSize);
-
-            return MeasureStringSizeF(text, f);
+            // A new Font is created and disposed on every call.
+            using (FontFamily family = new FontFamily(fontFamily))
+            using (Font f = new Font(family, (float)fontSize))
+            {
+                return MeasureStringSizeF(text, f);
+            }
         }
 
     }

@@ -209,7 +209,10 @@ namespace TORRILIO.Dialogs
             protected override void OnPaint(PaintEventArgs e)
             {
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                e.Graphics.DrawString(Text, Font, new SolidBrush(ForeColor), new Point(1, 0));
+                using (SolidBrush brush = new SolidBrush(ForeColor))
+                {
+                    e.Graphics.DrawString(Text, Font, brush, new Point(1, 0));
+                }
             }
         }
 

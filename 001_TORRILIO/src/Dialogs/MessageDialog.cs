@@ -118,7 +118,9 @@ namespace TORRILIO.Dialogs {
                 SizeF s = new SizeF(480, 120);
                 PointF p = new PointF(0,75);
                 RectangleF r = new RectangleF(p, s);
-                e.Graphics.DrawString(Text, Font, new System.Drawing.SolidBrush(ForeColor), r);
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(ForeColor)) {
+                    e.Graphics.DrawString(Text, Font, brush, r);
+                }
             }
         }
     }

@@ -109,9 +109,9 @@ namespace TORRILIO.Windows
             var secondLineLocation = new Point(0, WidgetSettings.secondLineTitleY);
             var firstLineEnd = new Point(WidgetSettings.firstLineWidth, WidgetSettings.firstLineTitleY);
             var secondLineEnd = new Point(WidgetSettings.firstLineWidth, WidgetSettings.secondLineTitleY);
-            g.DrawLine(new Pen(Brushes.Black, 1), firstLineLocation, firstLineEnd);
+            g.DrawLine(Pens.Black, firstLineLocation, firstLineEnd);
             // Second line in title(system part)
-            g.DrawLine(new Pen(Brushes.Black, 1), secondLineLocation, secondLineEnd);
+            g.DrawLine(Pens.Black, secondLineLocation, secondLineEnd);
             // First line in title(rest)
             var firstLineSecondEnd = new Point((firstLineEnd.X + (int)titleWidth + WidgetSettings.rightShift), firstLineEnd.Y);
             // The lines break between firstLineWidth and firstLineWidth + titleWidth + rightShift,
@@ -120,9 +120,10 @@ namespace TORRILIO.Windows
             var secondLineSecondEnd = new Point((secondLineEnd.X + (int)titleWidth + WidgetSettings.rightShift), secondLineEnd.Y);
             var firstLineEndRest = new Point(width, WidgetSettings.firstLineTitleY);
             var secondLineEndRest = new Point(width, WidgetSettings.secondLineTitleY);
-            g.DrawLine(new Pen(Brushes.Black, 1), firstLineSecondEnd, firstLineEndRest);
+            g.DrawLine(Pens.Black, firstLineSecondEnd, firstLineEndRest);
             // Second line in title(rest)
-            g.DrawLine(new Pen(Brushes.Black, 1), secondLineSecondEnd, secondLineEndRest);
+            g.DrawLine(Pens.Black, secondLineSecondEnd, secondLineEndRest);
+            g.Dispose();
             return leftSideTable;
         }
 

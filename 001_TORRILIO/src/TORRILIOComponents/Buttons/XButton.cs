@@ -77,7 +77,10 @@ namespace TORRILIO.TORRILIOComponents.Buttons
             SizeF sizef = ImageUtils.MeasureStringSizeF(e.Graphics, Text, Font);
             // Text is centred with a small downward offset; a disabled button always uses the
             // fixed gray, ignoring ForeColor.
-            e.Graphics.DrawString( Text , Font, Enabled ? new SolidBrush( ForeColor ) : new SolidBrush(Color.FromArgb(85,85,85)), new PointF((Width - sizef.Width) / 2 + 0.5f, (Height - sizef.Height) / 2 + 1f));
+            using (SolidBrush brush = Enabled ? new SolidBrush( ForeColor ) : new SolidBrush(Color.FromArgb(85,85,85)))
+            {
+                e.Graphics.DrawString( Text , Font, brush, new PointF((Width - sizef.Width) / 2 + 0.5f, (Height - sizef.Height) / 2 + 1f));
+            }
         }
 
         private void init()

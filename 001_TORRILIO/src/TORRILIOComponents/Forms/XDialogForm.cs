@@ -115,13 +115,16 @@ namespace TORRILIO.TORRILIOComponents.Forms {
                 e.Graphics.DrawImageUnscaled(imageForTransparency,parent.Left - Location.X, parent.Top - Location.Y);
             }
             e.Graphics.DrawImage(this.BackgroundImage, new Point(0, 0));
-            e.Graphics.DrawImage(torrilio.Properties.Resources.IFrame_x, this.closeRectangle);
+            e.Graphics.DrawImage(CloseImage, this.closeRectangle);
 
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             // The title is drawn twice, a light copy one pixel lower and then a dark one, for an
             // embossed look.
-            e.Graphics.DrawString(this.Text, headerFont, new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(230, 230, 230)), backHeaderPoint);
-            e.Graphics.DrawString(this.Text, headerFont, new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(36, 36, 34)), headerPoint);
+            using (SolidBrush light = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(230, 230, 230)))
+            using (SolidBrush dark = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(36, 36, 34))) {
+                e.Graphics.DrawString(this.Text, headerFont, light, backHeaderPoint);
+                e.Graphics.DrawString(this.Text, headerFont, dark, headerPoint);
+            }
         }
 
         protected override void Dispose(bool disposing) {
@@ -287,38 +290,42 @@ namespace TORRILIO.TORRILIOComponents.Forms {
             gr.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
 
 	        //corners
-	        gr.DrawImage(new Bitmap(TopLeft, TopLeft.Width, TopLeft.Height), new Point(0, 0));
-	        gr.DrawImage(new Bitmap(TopRight, TopRight.Width, TopRight.Height), new Point(Width - TopRight.Width, 0));
-	        gr.DrawImage(new Bitmap(BottomLeft, BottomLeft.Width, BottomLeft.Height), new Point(0, Height - BottomLeft.Height));
-	        gr.DrawImage(new Bitmap(BottomRight, BottomRight.Width, BottomRight.Height), new Point(Width - BottomRight.Width, Height - BottomRight.Height));
+	        gr.DrawImage(TopLeft, new Rectangle(new Point(0, 0), TopLeft.Size));
+	        gr.DrawImage(TopRight, new Rectangle(new Point(Width - TopRight.Width, 0), TopRight.Size));
+	        gr.DrawImage(BottomLeft, new Rectangle(new Point(0, Height - BottomLeft.Height), BottomLeft.Size));
+	        gr.DrawImage(BottomRight, new Rectangle(new Point(Width - BottomRight.Width, Height - BottomRight.Height), BottomRight.Size));
 	
 	        //TOP MIDDLE
 	        int w = Width - TopLeft.Width - TopRight.Width;
 	        int h = TopMiddle.Height;
 	        Bitmap image = new Bitmap(w, h);
-	        ImageUtils.CreateImageRepeatedly(new Bitmap(TopMiddle, TopMiddle.Width, TopMiddle.Height), image, true);
+	        ImageUtils.CreateImageRepeatedly(TopMiddle, image, true);
 	        gr.DrawImage(image, new Point(TopLeft.Width, 0));
+	        image.Dispose();
 	
 	        //BOTTOM MIDDLE
 	        w = Width - BottomLeft.Width - BottomRight.Width;
 	        h = BottomMiddle.Height;
 	        image = new Bitmap(w, h);
-	        ImageUtils.CreateImageRepeatedly(new Bitmap(BottomMiddle, BottomMiddle.Width, BottomMiddle.Height), image, true);
+	        ImageUtils.CreateImageRepeatedly(BottomMiddle, image, true);
 	        gr.DrawImage(image, new Point(BottomLeft.Width, Height - h));
+	        image.Dispose();
 	
 	        //MIDDLE LEFT
 	        w = MiddleLeft.Width;
 	        h = Height - TopLeft.Height - BottomLeft.Height;
 	        image = new Bitmap(w, h);
-    	    ImageUtils.CreateImageRepeatedly(new Bitmap(MiddleLeft, MiddleLeft.Width, MiddleLeft.Height), image, false);
+    	    ImageUtils.CreateImageRepeatedly(MiddleLeft, image, false);
 	        gr.DrawImage(image, new Point(0, TopLeft.Height));
+	        image.Dispose();
 	        
             //MIDDLE RIGHT
 	        w = MiddleRight.Width;
 	        h = Height - TopRight.Height - BottomRight.Height;
 	        image = new Bitmap(w, h);
-            ImageUtils.CreateImageRepeatedly(new Bitmap(MiddleRight, MiddleRight.Width, MiddleRight.Height), image, false);
+            ImageUtils.CreateImageRepeatedly(MiddleRight, image, false);
 	        gr.DrawImage(image, new Point(Width - w, TopRight.Height));
+	        image.Dispose();
 
 	        //MIDDLE
             Size s = new Size(Width - MiddleLeft.Width - MiddleRight.Width, Height - TopMiddle.Height - BottomMiddle.Height);
@@ -327,7 +334,12 @@ namespace TORRILIO.TORRILIOComponents.Forms {
 	
 	        // The close button's hit area sits 30 px in from the right edge and 16 px down.
 	        closeRectangle = new Rectangle(Width - rightOffset, topOffset, CloseImage.Width, CloseImage.Height);
+	        gr.Dispose();
+	        Image previous = BackgroundImage;
 	        BackgroundImage = top;
+	        if (previous != null) {
+	            previous.Dispose();
+	        }
         }
 
         /// <summary>
@@ -367,8 +379,8 @@ namespace TORRILIO.TORRILIOComponents.Forms {
          * Prevents bugs when this form is activated by clicking it.
          */
         protected override void OnActivated(EventArgs e) {
-            if (parent != null) {
-                parent.BringToFront();
+            if (Parent != null) {
+                Parent.BringToFront();
             }
             base.OnActivated(e);
         }

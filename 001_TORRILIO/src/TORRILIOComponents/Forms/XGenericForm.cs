@@ -131,7 +131,9 @@ namespace TORRILIO.TORRILIOComponents.Forms
             // kept.
             if (tempBitmap.Width < canvas.Width || tempBitmap.Height < canvas.Height)
             {
+                Bitmap resource = tempBitmap;
                 tempBitmap = new Bitmap(tempBitmap, canvas.Size);
+                resource.Dispose();
             }
 
             // These offsets centre the resource on the canvas, and the image is drawn a further 60
@@ -141,6 +143,8 @@ namespace TORRILIO.TORRILIOComponents.Forms
             int heightDelta = (tempBitmap.Height - Screen.PrimaryScreen.Bounds.Height) / 2;
             var g = Graphics.FromImage(canvas);
             g.DrawImage(tempBitmap, new Point(-widthDelta, -heightDelta - 60));
+            g.Dispose();
+            tempBitmap.Dispose();
             BackgroundImage = canvas;
             BackgroundImageLayout = ImageLayout.Center;
             ClientSize = new Size(1250, 690);
@@ -186,15 +190,20 @@ namespace TORRILIO.TORRILIOComponents.Forms
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
             // Draws "Systems" label
-            var systemsLabelFont = new System.Drawing.Font("Arial", (float)10, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point, ((byte)(204)));
-            PointF systemsLabelLocation = new PointF(72, 48);
-            float systemLabelWidth = ImageUtils.GetStringSize("Systems", systemsLabelFont).Width;
-            // The title image starts at x 30. Its lines leave a gap for the "Systems" label drawn
-            // at x 72 below.
-            e.Graphics.DrawImage(DefineTableTitle(systemLabelWidth), 30, 49);
-            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            e.Graphics.DrawString("Systems", systemsLabelFont, Brushes.Black, systemsLabelLocation);
+            using (var systemsLabelFont = new System.Drawing.Font("Arial", (float)10, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point, ((byte)(204))))
+            {
+                PointF systemsLabelLocation = new PointF(72, 48);
+                float systemLabelWidth = ImageUtils.GetStringSize("Systems", systemsLabelFont).Width;
+                // The title image starts at x 30. Its lines leave a gap for the "Systems" label drawn
+                // at x 72 below.
+                using (Image title = DefineTableTitle(systemLabelWidth))
+                {
+                    e.Graphics.DrawImage(title, 30, 49);
+                }
+                e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                e.Graphics.DrawString("Systems", systemsLabelFont, Brushes.Black, systemsLabelLocation);
+            }
         }
         #endregion
     }

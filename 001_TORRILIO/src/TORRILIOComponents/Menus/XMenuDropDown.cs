@@ -273,7 +273,13 @@ namespace TORRILIO.TORRILIOComponents.Menus
             var g = Graphics.FromImage(temp);            
             var imageLocation = RectangleToScreen(ClientRectangle).Location;
             g.CopyFromScreen(imageLocation.X, imageLocation.Y, 0, 0, Size, CopyPixelOperation.SourceCopy);
+            g.Dispose();
+            Image previous = BackgroundImage;
             BackgroundImage = temp;
+            if (previous != null)
+            {
+                previous.Dispose();
+            }
         }
         #endregion
     }

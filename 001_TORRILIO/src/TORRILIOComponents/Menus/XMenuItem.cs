@@ -66,11 +66,14 @@ namespace TORRILIO.TORRILIOComponents.Menus
                 //Draw eather standard selected item or opened item with drop down form
                 if (DropDown.Visible)
                 {
-                    e.Graphics.FillPath(new SolidBrush(Color.Black), path);
+                    e.Graphics.FillPath(Brushes.Black, path);
                 }
                 else
                 {
-                    e.Graphics.FillPath(new SolidBrush(selectedColor), path);
+                    using (var selectedBrush = new SolidBrush(selectedColor))
+                    {
+                        e.Graphics.FillPath(selectedBrush, path);
+                    }
                 }
             }
             //Paint text
@@ -127,19 +130,24 @@ namespace TORRILIO.TORRILIOComponents.Menus
             var initRectangle = new Rectangle(ContentRectangle.Location, ContentRectangle.Size);
             initRectangle.Location = new Point(initRectangle.Location.X + 7, initRectangle.Location.Y);
             initRectangle.Size = new Size(initRectangle.Size.Width, initRectangle.Height);
+            if (path != null)
+            {
+                path.Dispose();
+            }
             path = GetPath
             (
                 new Point(initRectangle.Location.X, initRectangle.Location.Y),
                 new Point(initRectangle.Location.X + initRectangle.Width, initRectangle.Location.Y),
                 new Point(initRectangle.Location.X + initRectangle.Width, initRectangle.Location.Y + initRectangle.Height+1),
                 new Point(initRectangle.Location.X, initRectangle.Location.Y + initRectangle.Height+1),
-                elipseSize.Width,
-                elipseSize.Height
+                elipseSize.Height,
+                elipseSize.Width
             );
             Matrix m = new Matrix();
             // The finished outline is moved 3 px down.
             m.Translate(0.0f, 3.0f);
             path.Transform(m);
+            m.Dispose();
         }
 
         /// <summary>

@@ -36,14 +36,20 @@ namespace TORRILIO.TORRILIOComponents.Menus
                 var from = new Point(WidgetSettings.XMSeparatorUpShift.X, WidgetSettings.XMSeparatorUpShift.Y);
                 // The line runs from the up shift to the bottom edge plus the down shift.
                 var to = new Point(WidgetSettings.XMSeparatorDownShift.X, Height + WidgetSettings.XMSeparatorDownShift.Y);
-                g.DrawLine(new Pen(Brushes.Black, WidgetSettings.XMSeparatorLineWIdth), from, to);
+                using (var pen = new Pen(Brushes.Black, WidgetSettings.XMSeparatorLineWIdth))
+                {
+                    g.DrawLine(pen, from, to);
+                }
             }
             else if (style == XStyle.AfterMenus)
             {
                 // The blank bitmap is replaced by the resource scaled to the separator's width and
                 // a fixed height of 26, regardless of Size.Height.
+                g.Dispose();
+                image.Dispose();
                 image = new Bitmap(Resources.BarSeparator, this.Width, 26);
             }
+            g.Dispose();
         }
 
         /// <summary>

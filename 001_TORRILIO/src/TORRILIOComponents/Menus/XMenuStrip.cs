@@ -56,9 +56,12 @@ namespace TORRILIO.TORRILIOComponents.Menus
         {
             // Center is as wide as the primary screen, so any bar width up to that can be cropped
             // from it without tiling again.
+            if (center != null)
+                center.Dispose();
             center = new Bitmap(Screen.PrimaryScreen.Bounds.Width, this.Height);
             Bitmap band = new Bitmap(torrilio.Properties.Resources.BarM, 1, 35);
             ImageUtils.CreateImageRepeatedly(band, center, true);
+            band.Dispose();
             if (left == null)
                 left = new Bitmap(torrilio.Properties.Resources.BarL, 13, 35);
             if (right == null)
@@ -72,7 +75,12 @@ namespace TORRILIO.TORRILIOComponents.Menus
             if (Height < 35)
                 Height = 35;
             if (Width != prevWidth)
+            {
+                Image previous = this.BackgroundImage;
                 this.BackgroundImage = CreateBackGround();
+                if (previous != null)
+                    previous.Dispose();
+            }
         }
         private Image CreateBackGround()
         {
@@ -83,8 +91,9 @@ namespace TORRILIO.TORRILIOComponents.Menus
             Bitmap bmp = new Bitmap(Width, 35);
             Graphics g = Graphics.FromImage(bmp);
             int paddingW = 3;
-            g.DrawImage(new Bitmap(torrilio.Properties.Resources.BarL, 13, 35), new Point(paddingW, 0));
-            g.DrawImage(new Bitmap(torrilio.Properties.Resources.BarR, 13, 35), new Point(Width - 13, 0));
+            // left and right are the same caps, made once.
+            g.DrawImage(left, new Point(paddingW, 0));
+            g.DrawImage(right, new Point(Width - 13, 0));
             // If the primary screen is now wider than the tiled band, the band is rebuilt so the
             // crop below stays inside it.
             if (center.Width < Screen.PrimaryScreen.Bounds.Width)
@@ -93,7 +102,11 @@ namespace TORRILIO.TORRILIOComponents.Menus
             }
             // The middle runs from x = 16 to the right cap. For Width 400 that is 400 - 13 - 13 -
             // 3 = 371 pixels. Width must exceed 29 for this width to be positive.
-            g.DrawImageUnscaled(new Bitmap(center, Width - 13 - 13 - paddingW, 35), new Point(13 + paddingW, 0));
+            using (Bitmap middle = new Bitmap(center, Width - 13 - 13 - paddingW, 35))
+            {
+                g.DrawImageUnscaled(middle, new Point(13 + paddingW, 0));
+            }
+            g.Dispose();
            
             return bmp;
         }

@@ -32,7 +32,12 @@ namespace TORRILIO.TORRILIOComponents.Panels
         /// </summary>
         void XInternalWindow_SizeChanged(object sender, EventArgs e)
         {
+            Image previous = BackgroundImage;
             BackgroundImage = ImageUtils.InitInternalWindowBackGround(Width, Height);
+            if (previous != null)
+            {
+                previous.Dispose();
+            }
         }
     }
     public class XPropertyPanel : XInternalPanel

@@ -446,8 +446,8 @@ namespace TORRILIO.TORRILIOComponents.Tables
                     parentImage = new Bitmap(screenBounds.Width, screenBounds.Height);
                     scaledImage = new Bitmap(screenBounds.Width, screenBounds.Height);
                     using (Graphics gfx = Graphics.FromImage(scaledImage))
+                    using (SolidBrush brushColor = new SolidBrush(Parent.BackColor))
                     {
-                        SolidBrush brushColor = new SolidBrush(Parent.BackColor);
                         gfx.FillRectangle(brushColor, screenBounds);
                     }
                 }
@@ -461,8 +461,16 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 // table at (0,0). A BackgroundColor overlay with alpha (1 - transparency) * 255
                 // goes on top; the default 0.6 gives 102.
                 g.DrawImageUnscaled(scaledImage, new Point(-Location.X, -Location.Y));
-                g.FillRectangle(new SolidBrush(Color.FromArgb((int)((1 - transparency) * 255), BackgroundColor)),
-                                new Rectangle(0, 0, parentImage.Width, parentImage.Height));
+                using (SolidBrush overlay = new SolidBrush(Color.FromArgb((int)((1 - transparency) * 255), BackgroundColor)))
+                {
+                    g.FillRectangle(overlay, new Rectangle(0, 0, parentImage.Width, parentImage.Height));
+                }
+                g.Dispose();
+                scaledImage.Dispose();
+                if (backGroundImage != null)
+                {
+                    backGroundImage.Dispose();
+                }
                 backGroundImage = parentImage;
             }
         }
@@ -517,7 +525,10 @@ namespace TORRILIO.TORRILIOComponents.Tables
             }
             else
             {
-                g.FillRectangle(new SolidBrush(BackgroundColor), gridBounds);
+                using (SolidBrush background = new SolidBrush(BackgroundColor))
+                {
+                    g.FillRectangle(background, gridBounds);
+                }
             }
         }
 
@@ -764,7 +775,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
             g.DrawImage(midleShadow, new Rectangle(Location.X + Width + ws, Location.Y + Height + 1, 6, 6));
 
             g.SmoothingMode = SmoothingMode.None;
-            g.DrawRectangle(new Pen(Color.Black, 1), Location.X, Location.Y,
+            g.DrawRectangle(Pens.Black, Location.X, Location.Y,
                             ((vScroll != null && vScroll.Visible) ? Width + vScroll.Width : Width) + 1,
                             Height + 1);
 
@@ -832,23 +843,38 @@ namespace TORRILIO.TORRILIOComponents.Tables
             var bounds = Screen.PrimaryScreen.Bounds;
             rightShadow = new Bitmap(6, bounds.Height);
             var rShadow = new Bitmap(6, bounds.Height);
-            ImageUtils.CreateImageRepeatedly(new Bitmap(torrilio.Properties.Resources.TableShadow_R, 6, 1), rShadow, false);
+            using (Bitmap tile = new Bitmap(torrilio.Properties.Resources.TableShadow_R, 6, 1))
+            {
+                ImageUtils.CreateImageRepeatedly(tile, rShadow, false);
+            }
             Graphics gfx = Graphics.FromImage(rightShadow);
 
             gfx.SmoothingMode = SmoothingMode.AntiAlias;
             gfx.PixelOffsetMode = PixelOffsetMode.HighQuality;
             gfx.DrawImage(rShadow, new Point(0, 6));
-            gfx.DrawImage(new Bitmap(torrilio.Properties.Resources.TableShadow_TR, 6, 6), new Point(0, 0));
+            using (Bitmap corner = new Bitmap(torrilio.Properties.Resources.TableShadow_TR, 6, 6))
+            {
+                gfx.DrawImage(corner, new Point(0, 0));
+            }
+            gfx.Dispose();
+            rShadow.Dispose();
 
             botomShadow = new Bitmap(bounds.Width, 6);
             var bShadow = new Bitmap(bounds.Width, 6);
-            ImageUtils.CreateImageRepeatedly(new Bitmap(torrilio.Properties.Resources.TableShadow_B, 1, 6), bShadow, true);
+            using (Bitmap tile = new Bitmap(torrilio.Properties.Resources.TableShadow_B, 1, 6))
+            {
+                ImageUtils.CreateImageRepeatedly(tile, bShadow, true);
+            }
             gfx = Graphics.FromImage(botomShadow);
 
             gfx.SmoothingMode = SmoothingMode.AntiAlias;
             gfx.PixelOffsetMode = PixelOffsetMode.HighQuality;
             gfx.DrawImage(bShadow, new Point(6, 0));
-            gfx.DrawImage(new Bitmap(torrilio.Properties.Resources.TableShadow_BL, 6, 6), new Point(0, 0));
+            using (Bitmap corner = new Bitmap(torrilio.Properties.Resources.TableShadow_BL, 6, 6))
+            {
+                gfx.DrawImage(corner, new Point(0, 0));
+            }
+            gfx.Dispose();
             bShadow.Dispose();
         }
 

@@ -37,15 +37,21 @@ namespace TORRILIO.TORRILIOComponents.Tables
             {
                 if (DataGridView.Rows[RowIndex].Selected)
                 {
-                    graphics.DrawLine(new Pen(cellStyle.SelectionBackColor),
-                        new Point(bounds.Left, bounds.Bottom - 1),
-                        new Point(bounds.Right, bounds.Bottom - 1));
+                    using (Pen pen = new Pen(cellStyle.SelectionBackColor))
+                    {
+                        graphics.DrawLine(pen,
+                            new Point(bounds.Left, bounds.Bottom - 1),
+                            new Point(bounds.Right, bounds.Bottom - 1));
+                    }
                 }
                 if (DataGridView.RowCount == 1)
                 {
-                    graphics.DrawLine(new Pen(DataGridView.GridColor),
-                                      new Point(bounds.Left, bounds.Bottom),
-                                      new Point(bounds.Right, bounds.Bottom));
+                    using (Pen pen = new Pen(DataGridView.GridColor))
+                    {
+                        graphics.DrawLine(pen,
+                                          new Point(bounds.Left, bounds.Bottom),
+                                          new Point(bounds.Right, bounds.Bottom));
+                    }
                 }
                 return;
             }
@@ -61,7 +67,10 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 {
                     if (System.Math.Abs(bounds.Bottom - graphics.ClipBounds.Bottom) > 1)
                     {
-                        graphics.DrawLine(new Pen(DataGridView.GridColor), new Point(bounds.Left, bounds.Bottom), new Point(bounds.Right, bounds.Bottom));
+                        using (Pen pen = new Pen(DataGridView.GridColor))
+                        {
+                            graphics.DrawLine(pen, new Point(bounds.Left, bounds.Bottom), new Point(bounds.Right, bounds.Bottom));
+                        }
                     }
                 }
             }

@@ -40,6 +40,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
 
             if (rec.Width > cellHeaderImage.Width)
             {
+                cellHeaderImage.Dispose();
                 cellHeaderImage = new Bitmap(rec.Width, WidgetSettings.ColumnHeadersHeight);
                 ImageUtils.CreateImageRepeatedly(Images[Middle], cellHeaderImage, true);
             }
@@ -65,8 +66,11 @@ namespace TORRILIO.TORRILIOComponents.Tables
 
 
 
-            graphics.DrawString(str, WidgetSettings.TableHeadersFont, new SolidBrush(Color.FromArgb(105, 0,0,0)), point.X + 1, point.Y + 1 , StringFormat.GenericDefault);
-            graphics.DrawString(str, WidgetSettings.TableHeadersFont, new SolidBrush(Color.White), point);
+            using (SolidBrush shadow = new SolidBrush(Color.FromArgb(105, 0,0,0)))
+            {
+                graphics.DrawString(str, WidgetSettings.TableHeadersFont, shadow, point.X + 1, point.Y + 1 , StringFormat.GenericDefault);
+            }
+            graphics.DrawString(str, WidgetSettings.TableHeadersFont, Brushes.White, point);
 
 
             if (toPaint)

@@ -58,8 +58,11 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             base.OnPaint(e);
             // The left border line starts below the header. The header box begins at y = -1, so
             // its top edge is drawn outside the control.
-            e.Graphics.DrawLine(new Pen(Color.FromArgb(140, 134, 132)), new Point(0, owner.ColumnHeadersHeight), new Point(0, Height));
-            e.Graphics.DrawRectangle(new Pen(Color.Black), new Rectangle(0, -1, Width, owner.ColumnHeadersHeight));
+            using (Pen border = new Pen(Color.FromArgb(140, 134, 132)))
+            {
+                e.Graphics.DrawLine(border, new Point(0, owner.ColumnHeadersHeight), new Point(0, Height));
+            }
+            e.Graphics.DrawRectangle(Pens.Black, new Rectangle(0, -1, Width, owner.ColumnHeadersHeight));
         }
 
         private void Init()
