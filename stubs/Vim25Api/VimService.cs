@@ -304,7 +304,8 @@ namespace Vim25Api
 			List<VirtualDevice> devices = config.hardware.device.Select(Copy).ToList();
 			try
 			{
-				// Each device that a spec adds has a key of its own, a negative one standing in until vCenter gives it one.
+				// Each device that a spec adds has a key of its own: a negative one stands in until
+				// vCenter gives the device its key.
 				if ((spec.deviceChange ?? new VirtualDeviceConfigSpec[0]).Where(c => c.operation == VirtualDeviceConfigSpecOperation.add).GroupBy(c => c.device.key).Any(g => g.Count() > 1))
 				{
 					throw new InvalidOperationException("Two new devices share one key");
