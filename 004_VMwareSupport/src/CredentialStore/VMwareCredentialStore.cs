@@ -1003,16 +1003,11 @@ namespace VMwareSupport.CredentialStore
 					// throws an exception if the file locked by another proc/thread
 					credentialFile = File.Open(this._credentialFilePath, FileMode.Open, FileAccess.ReadWrite, fileShare);
 				}
-				catch (UnauthorizedAccessException)
+				catch (Exception e) when (e is UnauthorizedAccessException || (e is IOException && e.HResult == unchecked((int)0x80070020)))
 				{
-					// UnauthorizedAccessException and a sharing violation are retried. Any other
-					// exception from File.Open, including one for a missing file, propagates at once.
-					System.Threading.Thread.Sleep(VMwareCredentialStore.aquireLockSleepIntervalMilliseconds);
-					continue;
-				}
-				catch (IOException e) when (e.HResult == unchecked((int)0x80070020))
-				{
-					// A sharing violation: another process or thread holds the file open.
+					// UnauthorizedAccessException and a sharing violation (another process or thread
+					// holds the file open) are retried. Any other exception from File.Open,
+					// including one for a missing file, propagates at once.
 					System.Threading.Thread.Sleep(VMwareCredentialStore.aquireLockSleepIntervalMilliseconds);
 					continue;
 				}
