@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
@@ -41,10 +40,10 @@ namespace xProvDotNet
 			for (int i = 0; i < Attributes.Length; ++i)
 			{
 				logger.Debug(string.Format("Scanning assembly attributes: {0} {1}", Attributes[i].GetType().Name, Attributes[i].ToString()));
-				AssemblyCompanyAttribute CopyRight = Attributes[i] as AssemblyCompanyAttribute;
-				if (CopyRight != null)
+				AssemblyCompanyAttribute CompanyAttribute = Attributes[i] as AssemblyCompanyAttribute;
+				if (CompanyAttribute != null)
 				{
-					Company = CopyRight.Company;
+					Company = CompanyAttribute.Company;
 					continue;
 				}
 

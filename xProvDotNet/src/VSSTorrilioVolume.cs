@@ -34,8 +34,7 @@ namespace xProvDotNet
 			// The name is the prefix plus the VSS GUID, which BeginPrepareSnapshot stores without
 			// braces. Delete relies on this prefix.
 			string snapShotName = VSSNamePrefix + VSSSnapshotGUID;
-			TorrilioVolume snapshot = base.SnapShot(snapShotName);
-			return snapshot;
+			return base.SnapShot(snapShotName);
 		}
 		/// <summary>
 		///  Delete the current TorrilioVolume, and unmaps it from the host if it is mapped.

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using COMAdmin;
 using System.Reflection;
-using System.Windows.Forms;
 
 
 namespace xProvDotNet
@@ -350,7 +349,7 @@ namespace xProvDotNet
 			// The folder above the configuration file loses its inherited rules, then
 			// Administrators and SYSTEM get full control that flows to subfolders and files. The
 			// current user name is only logged.
-			string currUser = System.Security.Principal.WindowsIdentity.GetCurrent (false).Name.ToString();
+			string currUser = System.Security.Principal.WindowsIdentity.GetCurrent (false).Name;
 			Debug.WriteLine("SetMachinePoolPermissions(): Setting permissions for user:"+currUser);
 
 			// Set the permissit on MachinePool Directory.

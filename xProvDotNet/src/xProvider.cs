@@ -54,12 +54,11 @@ namespace xProvDotNet
 			{
 				// The log4net file is read from ..\etc relative to this assembly's folder, e.g.
 				// "C:\xProv\.Net\xProv.dll" gives "C:\xProv\.Net\..\etc\log4net_conf.xml".
-				string Path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				string LogFile = Path + System.IO.Path.DirectorySeparatorChar + 
-					".." + System.IO.Path.DirectorySeparatorChar +
-					"etc" + System.IO.Path.DirectorySeparatorChar +
+				string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+				return assemblyFolder + Path.DirectorySeparatorChar + 
+					".." + Path.DirectorySeparatorChar +
+					"etc" + Path.DirectorySeparatorChar +
 					"log4net_conf.xml";
-				return LogFile;
 			}
 		}
 		/// <summary>
@@ -69,8 +68,7 @@ namespace xProvDotNet
 		{
 			get
 			{
-				string root = Utils.GetAssemblyRegPath(Assembly.GetExecutingAssembly());
-				return root;
+				return Utils.GetAssemblyRegPath(Assembly.GetExecutingAssembly());
 			}
 		}
 		/// <summary>
@@ -231,7 +229,6 @@ namespace xProvDotNet
 					return true;
 				}
 
-				string hostName = TorrilioVolume.ParseScsiLunSerial(lunSerial).torrilioSerial.ToString();
 				item =  new VSSTorrilioVolume(machinePool,lunSerial);		
 					
 				// Braces are trimmed from both ends so the GUID can form the snapshot name, e.g.
