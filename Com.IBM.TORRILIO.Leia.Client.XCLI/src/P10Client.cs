@@ -63,7 +63,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 
 		public double SystemVersionAsDouble
 		{
-			get { string[] parts = systemVersion.Split('.'); return double.Parse(parts[0] + "." + (parts.Length > 1 ? parts[1] : "0"), CultureInfous); }
+			get { string[] parts = systemVersion.Split('.'); return double.Parse(parts[0] + "." + (parts.Length > 1 ? parts[1] : "0"), usCulture); }
 		}
 
 		public string MachineLongId
@@ -81,22 +81,13 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 			set { iscreateHASnapshotsEnabled = value; }
 		}
 
-		private CultureInfo CultureInfous = new CultureInfo("en-US");
+		private CultureInfo usCulture = new CultureInfo("en-US");
 		internal List<string> olvm_Targets = new List<string>();
 		public List<string> OLVM_Targets
 		{
 			get { return olvm_Targets; }
 		}
 
-
-        /// <summary>
-        /// The TORRILIO serial number.
-        /// </summary>
-        public string MachineSerial
-		{
-			get { return machineSerial; }
-			internal set { this.machineSerial = value; }
-		}
 		
 		public P10Client(IXCLITransport transport, string username,string password)
 			:base(transport)
@@ -134,8 +125,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 				throw new XCLIBaseException("Error encrypting password",ex);
 			}
 
-			var transport = Transport;
-			foreach (var aServerEndpoint in transport.AServers)
+			foreach (var aServerEndpoint in Transport.AServers)
 			{
 				writer.WriteStartElement("aserver");
 				writer.WriteAttributeString("hostname",aServerEndpoint.Address.ToString());
@@ -154,8 +144,8 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 			writer.WriteEndElement();
 			writer.Flush();
 			
-			byte[] logBuff = memoryStream.ToArray();
-			string serialized = settings.Encoding.GetString(logBuff);
+			byte[] serializedBytes = memoryStream.ToArray();
+			string serialized = settings.Encoding.GetString(serializedBytes);
 			logger.Debug("Serialized Data:" + serialized);
 			return serialized;
 			
@@ -183,7 +173,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 			}
 			if (machineDef.HasAttribute("create_ha_snapshots"))
 			{
-				ishaSnapshotEnabled = XmlConvert.ToBoolean(machineDef.GetAttribute("create_ha_snapshots").ToLower()); ;
+				ishaSnapshotEnabled = XmlConvert.ToBoolean(machineDef.GetAttribute("create_ha_snapshots").ToLower());
 
 			}
 			else
@@ -530,25 +520,18 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 
 		public static string DecryptPassword(String encryptedBase64Password)
 		{
-			String clearTextPassword = null;
-
 			//convert ciphertext from base64
 			byte[] cipherbytes = Convert.FromBase64String(encryptedBase64Password);
 
-			clearTextPassword = AESCryptor.DecryptString(cipherbytes);
-
-			return clearTextPassword;
+			return AESCryptor.DecryptString(cipherbytes);
 		}
 
 		public static string EncryptPassword(String clearTextPassword)
 		{
-			String encryptedBase64Password = null;      
-
 			//cipherbytes contains the encrypted password.
 			byte[] cipherbytes = AESCryptor.EncryptString(clearTextPassword);
 			//convert to base64
-			encryptedBase64Password = Convert.ToBase64String(cipherbytes);
-			return encryptedBase64Password;
+			return Convert.ToBase64String(cipherbytes);
 		}
 
 

@@ -25,7 +25,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 
 		public P9Client(IXCLITransport transport):base(transport)
 		{
-			Initialialize();		
+			Initialize();		
 		}
 
 	
@@ -66,7 +66,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 		}
 
 		
-		private void Initialialize()
+		private void Initialize()
 		{
 			logger.Info("Initializing Client...");
 			systemVersion = GetVersion();

@@ -257,17 +257,15 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         protected string sendCommandToStream(Stream stream, string raw_xml)
         {
             string strResponse = String.Empty;
-            Byte[] responseBuffer = Encoding.ASCII.GetBytes(raw_xml);
+            Byte[] requestBuffer = Encoding.ASCII.GetBytes(raw_xml);
 
             //remove the password from the log
             const string passwrdPtrn = "<option\\s+name=\"password\"\\s+value=\".+?\"\\s+/>";             
-            string raw_xmlForLog = raw_xml;
-                
             Regex passwrdRgx = new Regex(passwrdPtrn);  
-            raw_xmlForLog = passwrdRgx.Replace(raw_xmlForLog, "");
+            string raw_xmlForLog = passwrdRgx.Replace(raw_xml, "");
 
             logger.Debug("Sending xml responseBuffer...\n------------\n" + raw_xmlForLog + "\n\n");
-            stream.Write(responseBuffer, 0, responseBuffer.Length);
+            stream.Write(requestBuffer, 0, requestBuffer.Length);
             stream.Flush();
             
             Thread.Sleep(MS_DELAY_BETWEEN_RX_TO_TX);
@@ -278,7 +276,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
             logger.Debug("Receiving response responseBuffer...");
             do
             {
-                responseBuffer = new Byte[receiveBufferLength];
+                Byte[] responseBuffer = new Byte[receiveBufferLength];
                 rxBytes = stream.Read(responseBuffer, 0, responseBuffer.Length);
                 if (rxBytes == 0)
                 {

@@ -65,7 +65,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         ///
         /// Indicates if the volume is a HA volume
         ///
-        public bool HA { get { bool ret = IsHaVolume(); return ret; } }
+        public bool HA { get { return IsHaVolume(); } }
 
         ///
         /// For a snapshot volume, lets you know the name of its master volume.
@@ -118,10 +118,10 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         /// The OLVM status of the volume.
         ///
         public OLVMSTATUS OLVMStatus { get { RefreshGetOLVMStatus(); return olvmStatus; } }
-        public TorrilioVolume(P10Client client, int xivserial)
+        public TorrilioVolume(P10Client client, int torrilioSerial)
         {
             this.client = client;
-            this.torrilioSerial = xivserial;
+            this.torrilioSerial = torrilioSerial;
             machineVersion = new TORRILIOVersion(client.SystemVersion);
             logger = LogManager.GetLogger(GetType());
             try
@@ -337,7 +337,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 if (snapShotBaseVolume != "")
                 {
                     isSnapShot = true;
-                    this.snapShotOf = resultXML.SelectSingleNode("//snapshot_of/@value").Value;
+                    this.snapShotOf = snapShotOf;
                     this.masterVolume = snapShotBaseVolume;
                 }
                 else
@@ -468,7 +468,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                     // cleared first, so a null response leaves it "" but leaves isMappedToCluster
                     // unchanged.
                     torrilioHost = volMappedHostXML.SelectSingleNode("//host/@value").Value;
-                    isMappedToCluster = volMappedHostXML.SelectSingleNode("//type/@value").Value.Equals("cluster"); ;
+                    isMappedToCluster = volMappedHostXML.SelectSingleNode("//type/@value").Value.Equals("cluster");
                 }
             }
             catch (XCLICommandExecutionException ex)
@@ -493,11 +493,10 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                     StringDictionary volumeArgs = new StringDictionary();
                     volumeArgs.Add("vol", Name);
                     volumeArgs.Add("show_proxy", "yes");
-                    XmlElement volMappedHostXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
-                    if (volMappedHostXML != null)
+                    XmlElement volumeXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
+                    if (volumeXML != null)
                     {
-                        String olvmStatusStr = "";
-                        olvmStatusStr = volMappedHostXML.SelectSingleNode("//proxy/@value").Value;
+                        String olvmStatusStr = volumeXML.SelectSingleNode("//proxy/@value").Value;
                         switch (olvmStatusStr)
                         {
                             case "none":
@@ -714,7 +713,6 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
             logger.Debug("Getting cluster membership of host:" + torrilioHost);
             String clusterName = null;
             StringDictionary args = new StringDictionary();
-            Dictionary<String, String> hostClusterMawppings = new Dictionary<string, string>();
             args.Add("host", torrilioHost);
             try
             {
@@ -1320,21 +1318,21 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         private bool versionUnder(string version1, string version2)
         {
             string[] version1_array = version1.Trim().Split('.');
-            int ver_1 = Convert.ToInt32(version1_array[0]);
-            int ver_2 = Convert.ToInt32(version1_array[1]);
+            int major1 = Convert.ToInt32(version1_array[0]);
+            int minor1 = Convert.ToInt32(version1_array[1]);
 
             string[] version2_array = version2.Trim().Split('.');
-            int ver_3 = Convert.ToInt32(version2_array[0]);
+            int major2 = Convert.ToInt32(version2_array[0]);
             // Numeric comparison, not string comparison: "11.10" is newer than "11.5" because 11
             // == 11 and then 10 > 5. Only the first two parts are compared, so "12.3.1" and "12.3"
             // count as equal and "12.3.1" is not under "12.3". A version with no dot throws
             // IndexOutOfRangeException on the [1] index.
-            int ver_4 = Convert.ToInt32(version2_array[1]);
-            if (ver_1 < ver_3)
+            int minor2 = Convert.ToInt32(version2_array[1]);
+            if (major1 < major2)
                 return true;
-            if (ver_1 > ver_3)
+            if (major1 > major2)
                 return false;
-            if (ver_2 < ver_4)
+            if (minor1 < minor2)
                 return true;
             return false;
         }
@@ -1342,7 +1340,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         private bool versionUnder(double version1, double version2)
         {
             // Plain double comparison, used with thresholds such as 12.0.
-            return version1 < version2 ? true : false;
+            return version1 < version2;
         }
 
         /// <summary>
@@ -1518,7 +1516,7 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
         public static ScsiLunSerial ParseScsiLunSerial(String lunSerial)
         {
             ScsiLunSerial serial = new ScsiLunSerial();
-            string machineCode, machineSer, torrilioSer, hexSerial;
+            string machineCode, machineSer;
             try
             {
                 machineCode = lunSerial.Substring(0, 2);
@@ -1534,14 +1532,12 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 }
                 else
                 {
-                    torrilioSer = int.Parse(lunSerial.Substring(7), System.Globalization.NumberStyles.HexNumber).ToString();
-                    serial.torrilioSerial = Int32.Parse(torrilioSer);
+                    serial.torrilioSerial = int.Parse(lunSerial.Substring(7), System.Globalization.NumberStyles.HexNumber);
                 }
             }
             catch (Exception e)
             {
-                hexSerial = "Invalid volume serial number supplied:" + lunSerial;
-                throw new XCLIBaseException(hexSerial, e);
+                throw new XCLIBaseException("Invalid volume serial number supplied:" + lunSerial, e);
             }
 
             return serial;
@@ -1561,14 +1557,14 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                     String wwn ;
                     StringDictionary volumeArgs = new StringDictionary();
                     volumeArgs.Add("vol", masterVolume);
-                    XmlElement volMappedHostXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
-                    if (volMappedHostXML != null)
+                    XmlElement masterVolumeXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
+                    if (masterVolumeXML != null)
                     {
-                        wwn = volMappedHostXML.SelectSingleNode("//wwn/@value").Value;
+                        wwn = masterVolumeXML.SelectSingleNode("//wwn/@value").Value;
                     }
                     else
                     {
-                        wwn = String.Empty; ;
+                        wwn = String.Empty;
                     }
                     return wwn;
                 }
@@ -1598,8 +1594,8 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 {
                     StringDictionary olvmArgs = new StringDictionary();
                     olvmArgs.Add("vol", name);
-                    XmlElement olvmsMappedHostXML = client.RunCommand("olvm_list", olvmArgs).ResultXMLElement;
-                    return olvmsMappedHostXML.SelectSingleNode("//target_name/@value").Value;
+                    XmlElement olvmListXML = client.RunCommand("olvm_list", olvmArgs).ResultXMLElement;
+                    return olvmListXML.SelectSingleNode("//target_name/@value").Value;
                 }
                 catch (XCLICommandExecutionException ex)
                 {
@@ -1621,8 +1617,8 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                 {
                     StringDictionary olvmArgs = new StringDictionary();
                     olvmArgs.Add("vol", MasterVolume);
-                    XmlElement olvmsMappedHostXML = client.RunCommand("olvm_list", olvmArgs).ResultXMLElement;
-                    return olvmsMappedHostXML.SelectSingleNode("//target_name/@value").Value;
+                    XmlElement olvmListXML = client.RunCommand("olvm_list", olvmArgs).ResultXMLElement;
+                    return olvmListXML.SelectSingleNode("//target_name/@value").Value;
                 }
                 catch (XCLICommandExecutionException ex)
                 {
@@ -1648,10 +1644,10 @@ namespace Com.IBM.TORRILIO.Leia.Client.XCLI
                         StringDictionary volumeArgs = new StringDictionary();
                         volumeArgs.Add("vol", masterVolume);
                         volumeArgs.Add("show_proxy", "yes");
-                        XmlElement newWwnXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
-                        if (newWwnXML != null)
+                        XmlElement masterVolumeXML = client.RunCommand("vol_list", volumeArgs).ResultXMLElement;
+                        if (masterVolumeXML != null)
                         {
-                            String olvmStatusStr = newWwnXML.SelectSingleNode("//proxy/@value").Value;
+                            String olvmStatusStr = masterVolumeXML.SelectSingleNode("//proxy/@value").Value;
                             OLVMSTATUS masterOlvmStatus = OLVMSTATUS.none;
                             switch (olvmStatusStr)
                             {

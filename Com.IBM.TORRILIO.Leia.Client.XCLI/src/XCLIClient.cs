@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Com.IBM.TORRILIO.Leia.Client.XCLI
 {
 	public interface IXCLITransport
