@@ -401,12 +401,9 @@ namespace VMwareSupport
         private DynamicProperty[] GetDynamicProarray(ManagedObjectReference MOR, String pName)
         {
             ServiceUtil su = appUtil.getServiceUtil();
-            ManagedObjectReference Props = MOR;
             String[] annotations = new String[] { pName };
-            ObjectContent[] ocary = su.GetObjectProperties(null, Props, annotations);
-            ObjectContent oc = ocary[0];
-            DynamicProperty[] pcary = oc.propSet;
-            return pcary;
+            ObjectContent[] ocary = su.GetObjectProperties(null, MOR, annotations);
+            return ocary[0].propSet;
         }
 
         private bool RescanAllHBA(ManagedObjectReference hostMor)
@@ -689,7 +686,7 @@ namespace VMwareSupport
                         else {
                             // Skipping here means no spec entry is made for a LUN that has nothing
                             // to remove.
-                            logger.Debug("Can not find corresponding RDM for VMware SCSI Lun: " + snapshot.SCSILun.canonicalName.ToString());
+                            logger.Debug("Can not find corresponding RDM for VMware SCSI Lun: " + snapshot.SCSILun.canonicalName);
                             continue;
                         }
                     }
@@ -765,12 +762,12 @@ namespace VMwareSupport
                         }
                     }
                 }
-                int usableCtlrCount = 0;
+                int usableSlotCount = 0;
                 foreach (List<int> slotList in availableControllers.Values)
                 {
-                    usableCtlrCount += slotList.Count;
+                    usableSlotCount += slotList.Count;
                 }
-                if (usableCtlrCount >= scsiLunCount)
+                if (usableSlotCount >= scsiLunCount)
                 {
                     return availableControllers;
                 }

@@ -118,11 +118,9 @@ namespace VMwareSupport.CredentialStore
 			get
 			{
 				string executablePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-				string defaultPath = executablePath
+				return executablePath
 					+ Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "etc"
 					+ Path.DirectorySeparatorChar + "vicredentials.xml";
-
-				return defaultPath;
 			}
 		}
 
@@ -822,8 +820,7 @@ namespace VMwareSupport.CredentialStore
 		{
 			// Same parse as GetTimeout, so the same FormatException or OverflowException can leave
 			// AddPassword before anything is written.
-			int timeout = Int32.Parse(node[VMwareCredentialStore.timeoutElementName].InnerText);
-			return timeout;
+			return Int32.Parse(node[VMwareCredentialStore.timeoutElementName].InnerText);
 		}
 
 		/// <summary>

@@ -17,8 +17,7 @@ namespace VMwareSupport.VMwareApp
         /// </summary>
         public static AppUtil initialize()
         {
-            AppUtil app = new AppUtil();
-            return app;
+            return new AppUtil();
         }
 
         public AppUtil()
