@@ -131,7 +131,7 @@ namespace TORRILIO.Common
         static Size xTAligment = new Size(70, 120);
         static Point xTBackGroundImageLocation = new Point(0, 0);
 
-        public static Font XTCellsFont = new Font("Arial", (float)8.5, FontStyle.Bold, GraphicsUnit.Point, (byte)204);
+        public static Font XTCellsFont = new Font("Arial", 8.5f, FontStyle.Bold, GraphicsUnit.Point, (byte)204);
 
         public static Font PathFont = new Font("Arial", 9, FontStyle.Regular, GraphicsUnit.Point, (byte)204);    
 

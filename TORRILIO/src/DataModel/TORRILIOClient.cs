@@ -124,13 +124,13 @@ namespace TORRILIO.DataModel
         }
         public static bool GetCreateMirrorSnapshotsStatus(string systemSerial)
         {
-            P10Client client = ((P10Client)machinePool[systemSerial]);
+            P10Client client = machinePool[systemSerial];
             return client.isCreateMirrorSnapshotsEnabled;
         }
 
         public static P10Client Revalidate(string systemSerial, ref bool isShowOlvmHint)
         {
-            P10Client client = ((P10Client)machinePool[systemSerial]);
+            P10Client client = machinePool[systemSerial];
             client.Initialize();
             // Initialize may report a different serial. The entry is then re-keyed by removing the
             // old serial and adding the client under the new one.
@@ -183,10 +183,10 @@ namespace TORRILIO.DataModel
         public static string[] getIPs(string systemSerial)
         {
             List<string> result = new List<string>();
-            P10Client client = ((P10Client)machinePool[systemSerial]);
+            P10Client client = machinePool[systemSerial];
             if (null != client)
             {
-                foreach (IPEndPoint ip in ((TCPTransport)client.Transport).AServers)
+                foreach (IPEndPoint ip in client.Transport.AServers)
                 {
                     result.Add(ip.Address.ToString());
                 }

@@ -52,25 +52,25 @@ namespace TORRILIO.Dialogs
             #endregion
             this.VisibleChanged += new System.EventHandler(CreateSystem_VisibleChanged);
             
-            Label l = new AALabel();
-            l.Text = "Username:";
+            Label userLabel = new AALabel();
+            userLabel.Text = "Username:";
 
-            Label l1 = new AALabel();
-            l1.Text = "Password:";
+            Label passwordLabel = new AALabel();
+            passwordLabel.Text = "Password:";
             passwordBox.UseSystemPasswordChar = true;
 
-            Label l2 = new AALabel();
-            l2.Text = "IP/Hostname:";
+            Label hostLabel = new AALabel();
+            hostLabel.Text = "IP/Hostname:";
 
-            pairs[0] = new DictionaryEntry(l, userBox);
-            pairs[1] = new DictionaryEntry(l1, passwordBox);
-            pairs[2] = new DictionaryEntry(l2, hostBox);
+            pairs[0] = new DictionaryEntry(userLabel, userBox);
+            pairs[1] = new DictionaryEntry(passwordLabel, passwordBox);
+            pairs[2] = new DictionaryEntry(hostLabel, hostBox);
 
 
             XInternalPanel internalPanel = new XPropertyPanel(pairs, true);
              
             CheckBox enableReplicatedSnapshots = new CheckBox();
-            enableReplicatedSnapshots.Location = new Point(internalPanel.Width - 212 - 86, 122);
+            enableReplicatedSnapshots.Location = new Point(internalPanel.Width - WidgetSettings.RegularTextBoxWidth - 86, 122);
             enableReplicatedSnapshots.Width = 20;
             internalPanel.Controls.Add(enableReplicatedSnapshots);
             this.enableReplicatedSnapshots = enableReplicatedSnapshots;
@@ -82,7 +82,7 @@ namespace TORRILIO.Dialogs
             enableReplicatedSnapshotsLabel.BackColor = Color.Transparent;
             enableReplicatedSnapshotsLabel.ForeColor = Color.FromArgb(68, 68, 68);
             enableReplicatedSnapshotsLabel.Font = WidgetSettings.DialogCheckBoxFont;
-            enableReplicatedSnapshotsLabel.Location = new System.Drawing.Point(internalPanel.Width - 212 - 64, 127);
+            enableReplicatedSnapshotsLabel.Location = new System.Drawing.Point(internalPanel.Width - WidgetSettings.RegularTextBoxWidth - 64, 127);
             internalPanel.Controls.Add(enableReplicatedSnapshotsLabel);
 
 

@@ -37,55 +37,55 @@ namespace TORRILIO.Dialogs {
         private void Init(string title, string message, string[] keys, MessageType type) {
 
             // Throws KeyNotFoundException for a type outside the four defined values.
-            Bitmap p = messagePictures[type];
+            Bitmap picture = messagePictures[type];
 
 			SuspendLayout();
-			XInternalPanel xip = new XInternalPanel();
-            DBPanel p2 = new DBPanel();
-			p2.Location = new Point(25, 25);
-			p2.Size = new Size(MinimumWidth, 119);
+			XInternalPanel internalPanel = new XInternalPanel();
+            DBPanel messagePanel = new DBPanel();
+			messagePanel.Location = new Point(25, 25);
+			messagePanel.Size = new Size(MinimumWidth, 119);
 
-			PictureBox pb = new PictureBox();
-			pb.Size = new Size(p.Width, p.Height);
-			pb.Location = new Point(10, 0);
-            pb.Image = p;
+			PictureBox pictureBox = new PictureBox();
+			pictureBox.Size = new Size(picture.Width, picture.Height);
+			pictureBox.Location = new Point(10, 0);
+            pictureBox.Image = picture;
 
-			XAALabel l = new XAALabel();
-			l.AutoSize = false;
-			l.Width = MinimumWidth;
-			l.Height = 200;
-            l.Text = message;
-			l.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(204)));
-			int v = (xip.Height - l.Height) / 2 - 50;
-			l.Location = new Point(150, v);
+			XAALabel messageLabel = new XAALabel();
+			messageLabel.AutoSize = false;
+			messageLabel.Width = MinimumWidth;
+			messageLabel.Height = 200;
+            messageLabel.Text = message;
+			messageLabel.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((Byte)(204)));
+			int labelTop = (internalPanel.Height - messageLabel.Height) / 2 - 50;
+			messageLabel.Location = new Point(150, labelTop);
 
-			p2.Controls.Add(l);
-			p2.Controls.Add(pb);
-			xip.Controls.Add(p2);
-			xip.BackColor = Color.Transparent;
+			messagePanel.Controls.Add(messageLabel);
+			messagePanel.Controls.Add(pictureBox);
+			internalPanel.Controls.Add(messagePanel);
+			internalPanel.BackColor = Color.Transparent;
 			// The panel grows to the label's right edge plus 50 px. A label ending at 650 gives a
 			// 700 px panel inside a 710 px container, never narrower than 500.
-			p2.Width = l.Right + 50;
-			p2.Height = (pb.Bottom > l.Bottom ? pb.Bottom : l.Bottom) + 50;
-			xip.Size = new Size(p2.Width + 10, p2.Height + 10);
+			messagePanel.Width = messageLabel.Right + 50;
+			messagePanel.Height = (pictureBox.Bottom > messageLabel.Bottom ? pictureBox.Bottom : messageLabel.Bottom) + 50;
+			internalPanel.Size = new Size(messagePanel.Width + 10, messagePanel.Height + 10);
 
-			if (xip.Width < MinimumWidth) {
-				xip.Width = MinimumWidth;
+			if (internalPanel.Width < MinimumWidth) {
+				internalPanel.Width = MinimumWidth;
 			}
 
 
-			InitializeComponent(title, keys, true, xip);
+			InitializeComponent(title, keys, true, internalPanel);
 			// These handlers are added after the base class's, so on a click the dialog is hidden
 			// first and clickedButton is set right after, in the same click.
 			for (int i = 0; i < buttons.Length; i++) {
-				buttons[i].Click += new EventHandler(About_Closed);
+				buttons[i].Click += new EventHandler(Button_Clicked);
 			}
 			ResumeLayout(false);
 			// keys must hold at least one name, or this index fails.
 			buttons[0].Default = true;
 		}
 
-		private void About_Closed(object sender, EventArgs e) {
+		private void Button_Clicked(object sender, EventArgs e) {
 			for (int i = 0; i < buttons.Length; i++) {
 				if (buttons[i].Equals(sender)) {
 					clickedButton = i;

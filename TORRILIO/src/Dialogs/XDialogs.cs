@@ -10,7 +10,7 @@ namespace TORRILIO.Dialogs
     /// </summary>
     public class XDialogs
     {
-        private const int timeOut = 50;// check dialogs status interval
+        private const int checkInterval = 50;// check dialogs status interval
         private  static XGenericDialogForm CurrentDialog;
 
         public static int ShowMessageDialog(XGrayOutableForm owner, string text, string caption,
@@ -76,7 +76,7 @@ namespace TORRILIO.Dialogs
             while (!dialog.IsClosed)
             {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(timeOut);
+                System.Threading.Thread.Sleep(checkInterval);
             }
             // Re-enables only if something else has not already done so.
             if (owner.Disabled)

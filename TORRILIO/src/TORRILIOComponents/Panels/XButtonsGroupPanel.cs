@@ -17,11 +17,11 @@ namespace TORRILIO.TORRILIOComponents.Panels
         private Image leftImg;
         private Bitmap centerImg;
         private Image rightImg;
-        private int buttCount;
+        private int buttonCount;
         /// <summary>
         /// Horizontal gap in pixels between consecutive buttons.
         /// </summary>
-        private int E = 27;
+        private int buttonGap = 27;
         public  XButtonsGroupPanel(Button[] buttons)
         {
             Init();
@@ -71,7 +71,7 @@ namespace TORRILIO.TORRILIOComponents.Panels
         }
         private void addButton(Button button)
         {
-            if (buttCount == 0)
+            if (buttonCount == 0)
             {
                 button.Location = new Point(leftRect.Width / 2, (this.Height - button.Height) / 2);
                 // The first button starts half-way into the left cap, so the middle only needs the
@@ -81,16 +81,16 @@ namespace TORRILIO.TORRILIOComponents.Panels
             }
             else
             {
-                // Later buttons start at the current right edge plus gap E, pulled back by half a
+                // Later buttons start at the current right edge plus the gap, pulled back by half a
                 // left cap. With a 20-pixel cap and Width 140 that is 140 + 27 - 10 = 157.
-                button.Location = new Point(this.Width + E - leftRect.Width / 2, (this.Height - button.Height) / 2);
-                centerRect.Width += button.Width + E;
-                this.Width += button.Width + E;
+                button.Location = new Point(this.Width + buttonGap - leftRect.Width / 2, (this.Height - button.Height) / 2);
+                centerRect.Width += button.Width + buttonGap;
+                this.Width += button.Width + buttonGap;
             }
 
             // Keeps the right cap flush with the panel's new right edge.
             rightRect.Location = new Point(this.Width - rightRect.Width, rightRect.Location.Y);
-            buttCount++;
+            buttonCount++;
         }
 
     }

@@ -69,7 +69,7 @@ namespace TORRILIO.TORRILIOComponents.Panels
                     // Entries that construction skipped are skipped here too.
                     textBox = entries[i].Value as TORRILIOTextBox;
                     if (textBox != null)
-                        textBox.Location = new Point(Width - 212 - 65, 41 + 29 * i);
+                        textBox.Location = new Point(Width - WidgetSettings.RegularTextBoxWidth - 65, 41 + 29 * i);
 
                 }
             }
@@ -96,8 +96,8 @@ namespace TORRILIO.TORRILIOComponents.Panels
                         // up with the box contents.
                         lbl.Location = new System.Drawing.Point(57, 42 + 29 * i);
                         txt.Height = 19;
-                        txt.Location = new Point(Width - 212 - 65, 41 + 29 * i);
-                        txt.Width = 212;
+                        txt.Location = new Point(Width - WidgetSettings.RegularTextBoxWidth - 65, 41 + 29 * i);
+                        txt.Width = WidgetSettings.RegularTextBoxWidth;
                     }
 
                     Controls.Add(lbl);

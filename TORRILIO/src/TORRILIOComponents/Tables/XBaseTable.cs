@@ -137,10 +137,10 @@ namespace TORRILIO.TORRILIOComponents.Tables
             // The scroll and row handlers hooked here use flickBlocker, so it is created first.
             InitVScroll();
 
-            KeyDown += new KeyEventHandler(XTable_KeyDown);
+            KeyDown += new KeyEventHandler(XBaseTable_KeyDown);
             VisibleChanged += new EventHandler(XBaseTable_VisibleChanged);
             ParentChanged += new EventHandler(XBaseTable_ParentChanged);
-            EnabledChanged += new EventHandler(XTable_EnabledChanged);
+            EnabledChanged += new EventHandler(XBaseTable_EnabledChanged);
             lastCursor = Cursor;
         }
 
@@ -184,16 +184,15 @@ namespace TORRILIO.TORRILIOComponents.Tables
 
             set
             {
-                Size x = value;
                 if (vScroll.Visible)
                 {
-                    Width = x.Width - vScroll.Width;
-                    Height = x.Height;
+                    Width = value.Width - vScroll.Width;
+                    Height = value.Height;
                 }
                 else
                 {
-                    this.Width = x.Width;
-                    this.Height = x.Height;
+                    this.Width = value.Width;
+                    this.Height = value.Height;
                 }
             }
         }
@@ -213,8 +212,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 {
                     // Trims the room below the header to whole rows by integer division. Height
                     // 200 with 22-px rows and a 30-px header gives 7 * 22 + 30 = 184.
-                    int hh = (((Height - ColumnHeadersHeight) / RowTemplate.Height) * RowTemplate.Height) + ColumnHeadersHeight;
-                    Height = hh;
+                    Height = (((Height - ColumnHeadersHeight) / RowTemplate.Height) * RowTemplate.Height) + ColumnHeadersHeight;
                 }
 
                 if (e.Action == CollectionChangeAction.Remove) // flag to true if a row was removed from the collection
@@ -501,12 +499,12 @@ namespace TORRILIO.TORRILIOComponents.Tables
         protected virtual void OnParentSizeChanged(EventArgs e)
         {
             // Width follows the parent minus XTAligment.Width, and height comes from
-            // CalCulateHeight.
+            // CalculateHeight.
             Size parentSize = Parent.Size;
 
             if (!parentSize.Equals(prevParentSize))
             {
-                Size = new Size(Parent.Width - WidgetSettings.XTAligment.Width, CalCulateHeight());
+                Size = new Size(Parent.Width - WidgetSettings.XTAligment.Width, CalculateHeight());
 
                 if (Size.Equals(prevSize))
                 {
@@ -702,7 +700,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
             prevVisible = vScroll.Visible;
         }
 
-        private void XShadowedTable_ClientSizeChanged(object sender, EventArgs e)
+        private void XBaseTable_ClientSizeChanged(object sender, EventArgs e)
         {
             OnParentSizeChanged(e);
         }
@@ -727,7 +725,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
             OnParentSizeChanged(e);
         }
 
-        private int CalCulateHeight()
+        private int CalculateHeight()
         {
             // A 600-px parent with a 30-px header leaves 410. Twenty-five rows of 22 need 550, so
             // h becomes 18 * 22 + 30 = 426, while 10 rows give 440.
@@ -751,7 +749,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
             {
                 firstLoad = false;
 
-                Size = new Size(Parent.Width - WidgetSettings.XTAligment.Width, CalCulateHeight());
+                Size = new Size(Parent.Width - WidgetSettings.XTAligment.Width, CalculateHeight());
 
                 if (Size.Equals(prevSize))
                 {
@@ -802,7 +800,7 @@ namespace TORRILIO.TORRILIOComponents.Tables
                 {
                     ((Form)Parent).Activated += new EventHandler(Parent_Activated);
                     ((Form)Parent).Shown += new EventHandler(Parent_Activated);
-                    ((Form)Parent).ClientSizeChanged += new EventHandler(XShadowedTable_ClientSizeChanged);
+                    ((Form)Parent).ClientSizeChanged += new EventHandler(XBaseTable_ClientSizeChanged);
                 }
                 else
                 {
@@ -819,12 +817,12 @@ namespace TORRILIO.TORRILIOComponents.Tables
             UpdateBackGroundImage();
         }
 
-        private void XTable_EnabledChanged(object sender, EventArgs e)
+        private void XBaseTable_EnabledChanged(object sender, EventArgs e)
         {
             ClearSelection();
         }
 
-        private void XTable_KeyDown(object sender, KeyEventArgs e)
+        private void XBaseTable_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Tab)
             {
@@ -885,20 +883,20 @@ namespace TORRILIO.TORRILIOComponents.Tables
         /// </summary>
         private class FlickBlocker : Label
         {
-            private DataGridView tabel;
+            private DataGridView table;
 
-            public FlickBlocker(DataGridView tabel)
+            public FlickBlocker(DataGridView table)
             {
                 DoubleBuffered = true;
-                this.tabel = tabel;
-                tabel.SizeChanged += new EventHandler(tabel_SizeChanged);
-                Location = new Point(0, tabel.ColumnHeadersHeight);
+                this.table = table;
+                table.SizeChanged += new EventHandler(table_SizeChanged);
+                Location = new Point(0, table.ColumnHeadersHeight);
                 BackColor = Color.Transparent;
             }
 
-            private void tabel_SizeChanged(object sender, EventArgs e)
+            private void table_SizeChanged(object sender, EventArgs e)
             {
-                Size = tabel.Size;
+                Size = table.Size;
             }
         }
     }

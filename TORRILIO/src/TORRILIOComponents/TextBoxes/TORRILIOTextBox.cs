@@ -25,7 +25,7 @@ namespace torrilio.src.TORRILIOComponents.TextBoxes
 
             // Set before SizeChanged is subscribed and before textBox exists, since the resize
             // handler reads textBox.
-            this.Height = 21; 
+            this.Height = WidgetSettings.RegularTextBoxHeight;
             textBox = new NoBeepTextBox(this);
             textBox.BorderStyle = BorderStyle.None;
             BackColor = textBox.BackColor;
@@ -143,7 +143,7 @@ namespace torrilio.src.TORRILIOComponents.TextBoxes
                 {
                     e.Handled = true;
                 }
-                else if (e.KeyChar == (char)27)
+                else if (e.KeyChar == (char)Keys.Escape)
                 {
                     e.Handled = true;
                 }

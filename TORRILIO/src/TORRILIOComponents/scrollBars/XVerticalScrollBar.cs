@@ -84,10 +84,10 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
         /// </summary>
         private bool dragging;
 
-        private int moValue = 1;
+        private int currentValue = 1;
 
         /// <summary>
-        /// Starts nonzero, because SetThubmRectangle divides by Maximum during construction.
+        /// Starts nonzero, because SetThumbRectangle divides by Maximum during construction.
         /// </summary>
         private int maximum = Resources.tumbHBlueTop.Height + Resources.tumbHBlueBottom.Height + 1;
 
@@ -108,16 +108,16 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
         {
             get
             {
-                return moValue;
+                return currentValue;
             }
             set
             {
-                moValue = value;
+                currentValue = value;
                 // The range is 0 to Maximum - LargeChange; Minimum is not used. The lower check
                 // runs second, so it wins when LargeChange is greater than Maximum.
-                if (value > Maximum - LargeChange) { moValue = Maximum - LargeChange; }
-                if (moValue < 0) { moValue = 0; }
-                SetThubmRectangle();
+                if (value > Maximum - LargeChange) { currentValue = Maximum - LargeChange; }
+                if (currentValue < 0) { currentValue = 0; }
+                SetThumbRectangle();
                 Invalidate();
             }
         }
@@ -154,7 +154,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             set
             {
                 largeChange = value;
-                SetThubmRectangle();
+                SetThumbRectangle();
                 Invalidate();
             }
         }
@@ -203,7 +203,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             set
             {
                 maximum = value;
-                SetThubmRectangle();
+                SetThumbRectangle();
                 Invalidate();
             }
         }
@@ -334,25 +334,25 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                 mouseDown = true;
                 // This call also sets the selected flags that UpdateValue polls, so it must run
                 // before the switch.
-                switch (getSelctedRect(e.Location))
+                switch (getSelectedRect(e.Location))
                 {
                     case Area.UpArrow:
                         {
-                            getSelctedRect(e.Location);
+                            getSelectedRect(e.Location);
                             const int UP = -1;
                             UpdateValue(UP, Area.UpArrow);
                         }
                         break;
                     case Area.DownArrow:
                         {
-                            getSelctedRect(e.Location);
+                            getSelectedRect(e.Location);
                             const int DOWN = 1;
                             UpdateValue(DOWN, Area.DownArrow);
                         }
                         break;
                     case Area.Thumb:
                         // The value at the press is the base for every later drag step.
-                        oldValue = moValue;
+                        oldValue = currentValue;
                         dragging = true;
                         break;
                     case Area.None:
@@ -396,29 +396,29 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                     // of the thumb position formula. For example, 10 px with Maximum 1000 and
                     // Track 166 gives 60. The value is always taken from oldValue at the press,
                     // not added up, so rounding does not drift.
-                    moValue = oldValue + (int)(yDelta * Maximum / (float)Track);
-                    if (moValue > Maximum - LargeChange)
+                    currentValue = oldValue + (int)(yDelta * Maximum / (float)Track);
+                    if (currentValue > Maximum - LargeChange)
                     {
-                        moValue = Maximum - LargeChange;
+                        currentValue = Maximum - LargeChange;
                         // At a limit the drag reference moves to the pointer, so turning back
                         // moves the thumb at once instead of first making up the overshoot.
                         prevMouseDown = e.Location;
-                        oldValue = moValue;
+                        oldValue = currentValue;
                     }
-                    if (moValue < 0)
+                    if (currentValue < 0)
                     {
-                        moValue = 0;
+                        currentValue = 0;
                         prevMouseDown = e.Location;
-                        oldValue = moValue;
+                        oldValue = currentValue;
                     }
-                    SetThubmRectangle();
+                    SetThumbRectangle();
                     Application.DoEvents();
                     ValueChanged?.Invoke(this, null);
                 }
             }
             else
             {
-                getSelctedRect(e.Location);
+                getSelectedRect(e.Location);
             }
             Invalidate();
         }
@@ -457,7 +457,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
             // The default Height is used here; ScrollBar_SizeChanged places the down arrow again
             // on every resize.
             rects[Area.DownArrow] = new Rectangle(new Point(0, Height - Resources.bottomArrow.Height), Resources.bottomArrow.Size);
-            SetThubmRectangle();
+            SetThumbRectangle();
             // Subscribed only after rects is filled, because the handler reads every area.
             SizeChanged += ScrollBar_SizeChanged;
         }
@@ -488,7 +488,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                 rects[Area.Thumb] = prev;
                 prevWidth = Width;
             }
-            SetThubmRectangle();
+            SetThumbRectangle();
         }
 
         /// <summary>
@@ -501,7 +501,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
         /// <summary>
         /// This method updates the <see cref="Thumb"/> of the <see cref="XVerticalScrollBar"/>.
         /// </summary>
-        private void SetThubmRectangle()
+        private void SetThumbRectangle()
         {
             Rectangle prev = ThumbRect;
             // The thumb height is the visible share of the track plus 2, and never less than
@@ -543,7 +543,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
         /// <summary>
         /// This method determines which <see cref="Area"/> of the <see cref="XVerticalScrollBar"/> are under the given <paramref name="point"/>.
         /// </summary>
-        private Area getSelctedRect(Point point)
+        private Area getSelectedRect(Point point)
         {
             Area ret = Area.None;
             foreach (Area area in rects.Keys)
@@ -589,7 +589,7 @@ namespace TORRILIO.TORRILIOComponents.scrollBars
                 Thread.Sleep(50);
                 Application.DoEvents();
                 // The thumb may have moved under a pointer that stands still.
-                getSelctedRect(PointToClient(MousePosition));
+                getSelectedRect(PointToClient(MousePosition));
             }
         }
     }
