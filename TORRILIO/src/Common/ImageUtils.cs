@@ -93,36 +93,36 @@ namespace TORRILIO.Common
 
             // borders
 
-            Bitmap TL = new Bitmap(Properties.Resources.Menu_TL, 30, 24);
-            g.DrawImage(TL, new Point(0, 0));
+            Bitmap piece = new Bitmap(Properties.Resources.Menu_TL, 30, 24);
+            g.DrawImage(piece, new Point(0, 0));
 
-            TL = new Bitmap(Properties.Resources.Menu_TR, 30, 24);
-            g.DrawImage(TL, new Point(Width - TL.Width, 0));
+            piece = new Bitmap(Properties.Resources.Menu_TR, 30, 24);
+            g.DrawImage(piece, new Point(Width - piece.Width, 0));
 
             // top sides
 
-            TL = new Bitmap(Width - 30 - 30, 24);
-            CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_TM, 1, 24), TL, true);
+            piece = new Bitmap(Width - 30 - 30, 24);
+            CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_TM, 1, 24), piece, true);
             // Offsets use the resource images' own sizes while the pieces are scaled to 30 and 24,
             // so the parts line up only while the resources have those sizes.
-            g.DrawImage(TL, new Point(Properties.Resources.Menu_TL.Width, 0));
+            g.DrawImage(piece, new Point(Properties.Resources.Menu_TL.Width, 0));
 
             if (Height - 24 - 30 > 0)
             {
-                TL = new Bitmap(30, Height - 24 - 30);
-                CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_ML, 30, 1), TL, false);
-                g.DrawImage(TL, new Point(0, Properties.Resources.Menu_TL.Height));
+                piece = new Bitmap(30, Height - 24 - 30);
+                CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_ML, 30, 1), piece, false);
+                g.DrawImage(piece, new Point(0, Properties.Resources.Menu_TL.Height));
 
-                TL = new Bitmap(30, Height - 24 - 30);
-                CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_MR, 30, 1), TL, false);
-                g.DrawImage(TL, new Point(Width - Properties.Resources.Menu_MR.Width, Properties.Resources.Menu_TR.Height));
+                piece = new Bitmap(30, Height - 24 - 30);
+                CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_MR, 30, 1), piece, false);
+                g.DrawImage(piece, new Point(Width - Properties.Resources.Menu_MR.Width, Properties.Resources.Menu_TR.Height));
             }
 
             // bottom sides
 
-            TL = new Bitmap(Width - 30 - 30, 30);
-            CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_BM, 1, 30), TL, true);
-            g.DrawImage(TL, new Point(Properties.Resources.Menu_BL.Width, Height - Properties.Resources.Menu_BM.Height));
+            piece = new Bitmap(Width - 30 - 30, 30);
+            CreateImageRepeatedly(new Bitmap(Properties.Resources.Menu_BM, 1, 30), piece, true);
+            g.DrawImage(piece, new Point(Properties.Resources.Menu_BL.Width, Height - Properties.Resources.Menu_BM.Height));
 
             g.DrawImage(new Bitmap(Properties.Resources.Menu_BL, 30, 30), new Point(0, Height - Properties.Resources.Menu_BL.Height));
             g.DrawImage(new Bitmap(Properties.Resources.Menu_BR, 30, 30), new Point(Width - Properties.Resources.Menu_BR.Width, Height - Properties.Resources.Menu_BR.Height));
@@ -188,42 +188,42 @@ namespace TORRILIO.Common
 
             // borders
 
-            Bitmap TL = new Bitmap(Properties.Resources.TL, 24, 24);
-            g.DrawImage(TL, new Point(0, 0));
+            Bitmap piece = new Bitmap(Properties.Resources.TL, 24, 24);
+            g.DrawImage(piece, new Point(0, 0));
             
-            TL = new Bitmap(Properties.Resources.TR, 24, 24);
-            g.DrawImage(TL, new Point(width - TL.Width, 0));
+            piece = new Bitmap(Properties.Resources.TR, 24, 24);
+            g.DrawImage(piece, new Point(width - piece.Width, 0));
 
             // top sides
 
-            TL = new Bitmap(width - 24-24, 24);
-            CreateImageRepeatedly(new Bitmap(Properties.Resources.TM, 24, 24), TL, true);
-            g.DrawImage(TL, new Point(Properties.Resources.TM.Width, 0));
+            piece = new Bitmap(width - 24-24, 24);
+            CreateImageRepeatedly(new Bitmap(Properties.Resources.TM, 24, 24), piece, true);
+            g.DrawImage(piece, new Point(Properties.Resources.TM.Width, 0));
 
 
             if (height - 24 - 24 > 0)
             {
-                TL = new Bitmap(new Bitmap(Properties.Resources.ML, 24, 194), 24, height - 24 - 24);
-                g.DrawImage(TL, new Point(0, Properties.Resources.TL.Height));
+                piece = new Bitmap(new Bitmap(Properties.Resources.ML, 24, 194), 24, height - 24 - 24);
+                g.DrawImage(piece, new Point(0, Properties.Resources.TL.Height));
 
-                TL = new Bitmap(new Bitmap(Properties.Resources.MR, 24, 194), 24, height - 24 - 24);
-                g.DrawImage(TL, new Point(width - Properties.Resources.MR.Width, Properties.Resources.TR.Height));
+                piece = new Bitmap(new Bitmap(Properties.Resources.MR, 24, 194), 24, height - 24 - 24);
+                g.DrawImage(piece, new Point(width - Properties.Resources.MR.Width, Properties.Resources.TR.Height));
             }
 
             // bottom sides
 
-            TL = new Bitmap(width - 24 - 24, 24);
-            CreateImageRepeatedly(new Bitmap(Properties.Resources.BM, 24, 24), TL, true);
-            g.DrawImage(TL, new Point(Properties.Resources.BL.Width, height - Properties.Resources.BM.Height));
+            piece = new Bitmap(width - 24 - 24, 24);
+            CreateImageRepeatedly(new Bitmap(Properties.Resources.BM, 24, 24), piece, true);
+            g.DrawImage(piece, new Point(Properties.Resources.BL.Width, height - Properties.Resources.BM.Height));
 
             g.DrawImage(new Bitmap(Properties.Resources.BL, 24, 24), new Point(0, height - Properties.Resources.BL.Height));
             
             g.DrawImage(new Bitmap(Properties.Resources.BR, 24, 24), new Point(width - Properties.Resources.BR.Width, height - Properties.Resources.BR.Height));
 
             // middle
-            TL = new Bitmap(width - 24 - 24, 194);
-            CreateImageRepeatedly(new Bitmap(Properties.Resources.MM, 24, 194), TL, true);
-            Bitmap m = new Bitmap(TL, width - 24 - 24, height - 24 - 24);
+            piece = new Bitmap(width - 24 - 24, 194);
+            CreateImageRepeatedly(new Bitmap(Properties.Resources.MM, 24, 194), piece, true);
+            Bitmap m = new Bitmap(piece, width - 24 - 24, height - 24 - 24);
             g.DrawImage(m, new Point(24, 24));
 
             return bmap;
@@ -240,8 +240,7 @@ namespace TORRILIO.Common
             CharacterRange[] ranges = { new CharacterRange(0, text.Length) };
             format.SetMeasurableCharacterRanges(ranges);
 
-            Region[] regions = new Region[1];
-            regions = g.MeasureCharacterRanges(text, font, rect, format);
+            Region[] regions = g.MeasureCharacterRanges(text, font, rect, format);
             rect = regions[0].GetBounds(g);
 
             return new SizeF(rect.Right + 1.0f, rect.Bottom + 1.0f);

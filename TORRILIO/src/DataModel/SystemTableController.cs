@@ -169,7 +169,7 @@ namespace TORRILIO.DataModel
             {
                 Cursor.Current = Cursors.WaitCursor;
                 P10Client updatedP10Client = TORRILIOClient.reverseCreateMirrorSnapshotsEnable(properties["System Serial"].ToString());
-                grid.SelectedRows[0].Cells["Mirrored Snapshots"].Value = updatedP10Client.isCreateMirrorSnapshotsEnabled ? "Enabled" : "Disabled"; ;
+                grid.SelectedRows[0].Cells["Mirrored Snapshots"].Value = updatedP10Client.isCreateMirrorSnapshotsEnabled ? "Enabled" : "Disabled";
                 Cursor.Current = Cursors.Default;
             }
             catch (Exception ex)

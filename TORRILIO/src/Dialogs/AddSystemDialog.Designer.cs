@@ -91,12 +91,12 @@ namespace TORRILIO.Dialogs
 
             InitializeComponent("Add Storage System", new string[] { "Add", "Cancel" }, false, internalPanel);
 
-            buttons[0].Click += new EventHandler(CreateSystem_Added);
-            buttons[0].GotFocus += new EventHandler(Ok_GotFocus);
+            buttons[Ok].Click += new EventHandler(CreateSystem_Added);
+            buttons[Ok].GotFocus += new EventHandler(Ok_GotFocus);
 
-            buttons[1].Click += new EventHandler(CreateSystem_Canceled);
-            buttons[1].GotFocus += new EventHandler(Cancel_GotFocus);
-            buttons[1].LostFocus += new EventHandler(Ok_GotFocus);
+            buttons[Cancel].Click += new EventHandler(CreateSystem_Canceled);
+            buttons[Cancel].GotFocus += new EventHandler(Cancel_GotFocus);
+            buttons[Cancel].LostFocus += new EventHandler(Ok_GotFocus);
 
             Validate_Text(null, null);
 
@@ -148,7 +148,7 @@ namespace TORRILIO.Dialogs
                 }
                 else if (e.KeyCode == Keys.Return)
                 {
-                    if (buttons[0].Default)
+                    if (buttons[Ok].Default)
                         CreateSystem_Added(this, e);
                     else
                         CreateSystem_Canceled(this, e);
@@ -161,26 +161,26 @@ namespace TORRILIO.Dialogs
         {
             if (userBox.Text.Length > 0 && hostBox.Text.Length > 0 && passwordBox.Text.Length > 0)
             {
-                buttons[1].Default = false;
-                buttons[0].Enabled = true;
-                this.buttons[0].Default = true;
+                buttons[Cancel].Default = false;
+                buttons[Ok].Enabled = true;
+                this.buttons[Ok].Default = true;
             }
             else
             {
                 //if one or more empty boxes
-                buttons[1].Default = true;
-                buttons[0].Default = false;
-                buttons[0].Enabled = false;
+                buttons[Cancel].Default = true;
+                buttons[Ok].Default = false;
+                buttons[Ok].Enabled = false;
             }
         }
         private void CreateSystem_Canceled(object sender, EventArgs e)
         {
-            createSystemDialogResult.ButtonID = 1;
+            createSystemDialogResult.ButtonID = Cancel;
             Visible = false;
         }
         private void CreateSystem_Added(object sender, EventArgs e)
         {
-            createSystemDialogResult.ButtonID = 0;
+            createSystemDialogResult.ButtonID = Ok;
             this.Visible = false;
         }
 
@@ -188,17 +188,17 @@ namespace TORRILIO.Dialogs
 
         private void Ok_GotFocus(object sender, EventArgs e)
         {
-            if (buttons[0].Enabled == true)
+            if (buttons[Ok].Enabled == true)
             {
-                this.buttons[1].Default = false;
-                this.buttons[0].Default = true;
+                this.buttons[Cancel].Default = false;
+                this.buttons[Ok].Default = true;
             }
         }
 
         private void Cancel_GotFocus(object sender, EventArgs e)
         {
-            this.buttons[1].Default = true;
-            this.buttons[0].Default = false;
+            this.buttons[Cancel].Default = true;
+            this.buttons[Ok].Default = false;
         }
 
         #endregion

@@ -197,10 +197,10 @@ namespace TORRILIO.Windows
 
         private void validate_Click(object sender, EventArgs e)
         {
-            var isShowOlvmDialod = false;
+            var isShowOlvmDialog = false;
             // The controller sets the flag through ref when the OLVM note has to be shown.
-            controller.RevalidateSelection(ref isShowOlvmDialod);
-            if (isShowOlvmDialod)
+            controller.RevalidateSelection(ref isShowOlvmDialog);
+            if (isShowOlvmDialog)
             {
                 XDialogs.ShowOlvmNoteDialog(this);
             }
@@ -268,7 +268,7 @@ namespace TORRILIO.Windows
             {
                 buttonResult = XDialogs.ShowCreateSystemDialog(this, buttonResult.userName, buttonResult.password, buttonResult.hostName, buttonResult.enableReplicatedSnapshots);
                 // Any ButtonID other than 0 ends the loop.
-                if (buttonResult.ButtonID != 0 || !buttonResult.IsInitialized)
+                if (buttonResult.ButtonID != XGenericDialogForm.Ok || !buttonResult.IsInitialized)
                 {
                     break;
                 }

@@ -27,7 +27,7 @@ namespace TORRILIO.TORRILIOComponents.Menus
         /// <summary>
         /// Size of the text preceding the shortcut character
         /// </summary>
-        private SizeF shrtCutCharPointf;      
+        private SizeF shortcutTextSize;      
         /// <summary>
         /// Brush for regular menu items
         /// </summary>
@@ -102,7 +102,7 @@ namespace TORRILIO.TORRILIOComponents.Menus
             if ((ampersandPosition = text.IndexOf('&')) != -1)
             {
                 Text = text.Substring(0, ampersandPosition) + text.Substring(ampersandPosition + 1);
-                shrtCutCharPointf = ImageUtils.GetStringSize(text.Substring(0, ampersandPosition), Font);
+                shortcutTextSize = ImageUtils.GetStringSize(text.Substring(0, ampersandPosition), Font);
             }
             else
             {

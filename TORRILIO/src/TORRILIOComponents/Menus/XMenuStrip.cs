@@ -23,14 +23,14 @@ namespace TORRILIO.TORRILIOComponents.Menus
             this.Height = 35;
             initBitmapsImages();
             this.BackgroundImage = CreateBackGround();
-            this.SizeChanged += new EventHandler(MMenuStrip_SizeChanged);
-            this.ItemAdded += new ToolStripItemEventHandler(MMenuStrip_ItemAdded);
+            this.SizeChanged += new EventHandler(XMenuStrip_SizeChanged);
+            this.ItemAdded += new ToolStripItemEventHandler(XMenuStrip_ItemAdded);
             this.Location = new System.Drawing.Point(0, 0);
             this.TabIndex = 0;
             this.Padding = new Padding(4, this.Padding.Top, this.Padding.Right, this.Padding.Bottom);
         }
 
-        private void MMenuStrip_ItemAdded(object sender, ToolStripItemEventArgs e)
+        private void XMenuStrip_ItemAdded(object sender, ToolStripItemEventArgs e)
         {
             ToolStripItem item = e.Item;
             if (item is ToolStripMenuItem)
@@ -68,7 +68,7 @@ namespace TORRILIO.TORRILIOComponents.Menus
                 right = new Bitmap(torrilio.Properties.Resources.BarR, 13, 35);
         }
 
-        private void MMenuStrip_SizeChanged(object sender, EventArgs e)
+        private void XMenuStrip_SizeChanged(object sender, EventArgs e)
         {
             // The background is always drawn 35 pixels high, so the bar is never allowed to shrink
             // below that.
