@@ -282,9 +282,9 @@ namespace TORRILIO.TORRILIOComponents.Forms {
         /// vertically. The centre comes from the shared middleImage.
         /// </summary>
         private void InitBackGroundImage() {
-            Bitmap top = new Bitmap(Width, Height);
+            Bitmap background = new Bitmap(Width, Height);
             
-	        Graphics gr = Graphics.FromImage(top);
+	        Graphics gr = Graphics.FromImage(background);
 
             gr.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             gr.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
@@ -336,7 +336,7 @@ namespace TORRILIO.TORRILIOComponents.Forms {
 	        closeRectangle = new Rectangle(Width - rightOffset, topOffset, CloseImage.Width, CloseImage.Height);
 	        gr.Dispose();
 	        Image previous = BackgroundImage;
-	        BackgroundImage = top;
+	        BackgroundImage = background;
 	        if (previous != null) {
 	            previous.Dispose();
 	        }

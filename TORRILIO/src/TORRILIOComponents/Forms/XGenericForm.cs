@@ -190,7 +190,7 @@ namespace TORRILIO.TORRILIOComponents.Forms
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
             // Draws "Systems" label
-            using (var systemsLabelFont = new System.Drawing.Font("Arial", (float)10, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point, ((byte)(204))))
+            using (var systemsLabelFont = new System.Drawing.Font("Arial", 10f, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point, ((byte)(204))))
             {
                 PointF systemsLabelLocation = new PointF(72, 48);
                 float systemLabelWidth = ImageUtils.GetStringSize("Systems", systemsLabelFont).Width;
